@@ -66,6 +66,10 @@ public sealed class AppSettings
         Save();
     }
 
+    /// <summary>Adresa serveru: je-li nastavena proměnná VECTOREDIT_SERVER (např. http://127.0.0.1:5087), nahradí schéma a hostitele.</summary>
+    public static string ServerUrl(string url) =>
+        Environment.GetEnvironmentVariable("VECTOREDIT_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') + new Uri(url).PathAndQuery : url;
+
     public static void Save()
     {
         try

@@ -40,7 +40,7 @@ public static class RemoteErrorLogger
             };
 
             string json = JsonSerializer.Serialize(payload);
-            using var req = new HttpRequestMessage(HttpMethod.Post, Endpoint);
+            using var req = new HttpRequestMessage(HttpMethod.Post, AppSettings.ServerUrl(Endpoint));
             req.Content = new StringContent(json, Encoding.UTF8, "application/json");
             // The response status is not inspected, so a rejected report counts the same as a
             // delivered one. Nothing is retried or queued.

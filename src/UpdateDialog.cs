@@ -182,12 +182,3 @@ Remove-Item -LiteralPath '{source}' -Force
     }
 
 }
-
-/// <summary>Informace o nové verzi z aktualizačního manifestu.</summary>
-public sealed class UpdateInfo
-{
-    public string Version { get; set; } = string.Empty;
-    public string Url { get; set; } = string.Empty;
-    public string Changelog { get; set; } = string.Empty;
-    public bool Mandatory { get; set; }
-}

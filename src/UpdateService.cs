@@ -29,7 +29,7 @@ public sealed class UpdateService
     {
         try
         {
-            string json = await _http.GetStringAsync(VersionUrl);
+            string json = await _http.GetStringAsync(AppSettings.ServerUrl(VersionUrl));
             return JsonSerializer.Deserialize<UpdateInfo>(json, _jsonOpts);
         }
         catch { return null; }
@@ -46,7 +46,7 @@ public sealed class UpdateService
     {
         string url = info.Url;
         if (url.StartsWith("/", StringComparison.Ordinal))
-            url = "https://updates.example/new" + url;
+            url = AppSettings.ServerUrl("https://updates.example/new" + url);
 
         string downloadDir = Path.Combine(Path.GetTempPath(), "VectorEdit-update");
         Directory.CreateDirectory(downloadDir);
@@ -106,4 +106,13 @@ public sealed class UpdateService
         Environment.Exit(0);
         return true;
     }
+}
+
+/// <summary>Informace o nové verzi z aktualizačního manifestu.</summary>
+public sealed class UpdateInfo
+{
+    public string Version { get; set; } = string.Empty;
+    public string Url { get; set; } = string.Empty;
+    public string Changelog { get; set; } = string.Empty;
+    public bool Mandatory { get; set; }
 }
