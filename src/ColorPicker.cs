@@ -217,7 +217,7 @@ public sealed class ColorPicker : Grid
             var stops = new GradientStopCollection();
             // Seven stops at 0°, 60° … 360° make the bar begin and end on red.
             for (int i = 0; i <= 6; i++)
-                stops.Add(new GradientStop(Rgba.FromHsv(i * 60, 1, 1, 255).ToWpf(), i / 6.0));
+                stops.Add(new System.Windows.Media.GradientStop(Rgba.FromHsv(i * 60, 1, 1, 255).ToWpf(), i / 6.0));
             var grad = new LinearGradientBrush(stops, 90);
             dc.DrawRoundedRectangle(grad, null, new System.Windows.Rect(0, 0, ActualWidth, ActualHeight), 3, 3);
             // Marker position is h/360 of the height. For example, h = 180 lands at mid-height.

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using VectorEdit.Core;
+using VectorEdit.Core; using GradientStop = VectorEdit.Core.GradientStop;
 
 namespace VectorEdit.App;
 

@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using VectorEdit.Core;
+using VectorEdit.Core; using Style = System.Windows.Style;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
 using Cursors = System.Windows.Input.Cursors;
@@ -56,7 +56,7 @@ public partial class MainWindow
             ImageNode => "M3 5 H21 V19 H3 Z M5 7 V17 H19 V7 Z M6.5 15.5 L10 10.5 L12.7 14.2 L14.6 12 L17.5 15.5 Z M9.2 8.3 A1.5 1.5 0 1 1 9.2 11.3 A1.5 1.5 0 0 1 9.2 8.3 Z",
             PathNode pn => (pn.Shape.Kind switch
             {
-                ShapeKind.Rect => "M3 5 H21 V19 H3 Z M5 7 V17 H19 V7 Z",
+                ShapeKind.Rectangle => "M3 5 H21 V19 H3 Z M5 7 V17 H19 V7 Z",
                 ShapeKind.Ellipse => "M12 4 C17 4 21 7.6 21 12 C21 16.4 17 20 12 20 C7 20 3 16.4 3 12 C3 7.6 7 4 12 4 Z M12 6 C8.1 6 5 8.7 5 12 C5 15.3 8.1 18 12 18 C15.9 18 19 15.3 19 12 C19 8.7 15.9 6 12 6 Z",
                 ShapeKind.Star => "M12 2.5 L14.6 8.6 L21.2 9.2 L16.2 13.5 L17.7 20 L12 16.5 L6.3 20 L7.8 13.5 L2.8 9.2 L9.4 8.6 Z",
                 ShapeKind.Polygon => "M12 3 L21 9.5 L17.6 20 H6.4 L3 9.5 Z M12 5.5 L5.4 10.3 L7.9 18 H16.1 L18.6 10.3 Z",

@@ -10,12 +10,6 @@ namespace VectorEdit.App;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Null when no tab is open or the selected tab's content is not a DocumentView; the handler
-    /// then ignores every key.
-    /// </summary>
-    public DocumentView? CurrentView => DocumentTabs.SelectedContent as DocumentView;
-
-    /// <summary>
     /// Runs in the preview (tunnelling) phase so shortcuts act before the focused control handles
     /// the key; a key counts as used only when e.Handled is set.
     /// </summary>

@@ -15,7 +15,7 @@ namespace VectorEdit.App;
 public partial class MainWindow : Window
 {
     /// <summary>Položka nabídky s ikonou podle textu a se zobrazenou klávesovou zkratkou.</summary>
-    internal static MenuItem M(string header, RoutedEventHandler click, string gesture = null,
+    internal static MenuItem Mi(string header, RoutedEventHandler click, string? gesture = null,
                                bool enabled = true)
     {
         var item = new MenuItem

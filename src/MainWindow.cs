@@ -9,7 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using VectorEdit.Core;
+using VectorEdit.Core; using Style = System.Windows.Style;
 
 namespace VectorEdit.App;
 
@@ -94,8 +94,8 @@ public partial class MainWindow
     {
         var orphans = AutoSave.FindOrphans();
         if (orphans.Count == 0) return;
-        var names = orphans.Select(o => !string.IsNullOrEmpty(o.originalPath)
-            ? Path.GetFileName(o.originalPath) : o.title).ToList();
+        var names = orphans.Select(o => !string.IsNullOrEmpty(o.OriginalPath)
+            ? Path.GetFileName(o.OriginalPath) : o.Title).ToList();
         var dlg = new RecoveryDialog(names) { Owner = this };
         bool? ok = dlg.ShowDialog();
         // Cancelling the dialog yields an empty set, so every orphan is skipped for loading but
@@ -149,7 +149,7 @@ public partial class MainWindow
             UpdateStatusBar();
         };
         editor.Changed += () => { UpdateWindowTitle(); UpdateStatusBar(); RefreshLayersPanel(); RefreshPanels(); };
-        editor.SelectionChanged += () => { UpdateWindowTitle(); SelectCanvasLayer(editor.CurrentLayer); RefreshPanels(); };
+        editor.SelectionChanged += () => { UpdateWindowTitle(); SelectCanvasLayer(editor.ActiveLayer); RefreshPanels(); };
         UpdateWindowTitle();
 
         RefreshPanels();
@@ -184,10 +184,10 @@ public partial class MainWindow
             case Tool.DirectSelect:
                 OptionsBar.Children.Add(MakePanelIconButton(
                     "M3 11.3 H21 V12.7 H3 Z M4.5 9.8 A2.2 2.2 0 1 0 4.5 14.2 A2.2 2.2 0 1 0 4.5 9.8 Z M19.5 9.8 A2.2 2.2 0 1 0 19.5 14.2 A2.2 2.2 0 1 0 19.5 9.8 Z M9.7 9.7 H14.3 V14.3 H9.7 Z",
-                    "Vybrané kotvy na hladké — vytáhne táhla pro ohýbání", () => SetSelectedAnchorsKind(VectorEdit.Core.AnchorKind.Smooth)));
+                    "Vybrané kotvy na hladké — vytáhne táhla pro ohýbání", () => SetSelectedAnchorsKind(VectorEdit.Core.AnchorType.Smooth)));
                 OptionsBar.Children.Add(MakePanelIconButton(
                     "M6 18.5 V7.5 H19 V10 H8.5 V18.5 Z M3.8 3.8 H9.2 V9.2 H3.8 Z",
-                    "Vybrané kotvy na rohové — odebere táhla", () => SetSelectedAnchorsKind(VectorEdit.Core.AnchorKind.Corner)));
+                    "Vybrané kotvy na rohové — odebere táhla", () => SetSelectedAnchorsKind(VectorEdit.Core.AnchorType.Corner)));
                 OptionsBar.Children.Add(MakePanelIconButton(
                     "M3 3 H8 V8 H3 Z M16 3 H21 V8 H16 Z M3 16 H8 V21 H3 Z M16 16 H21 V21 H16 Z M8 4.9 H16 V6.1 H8 Z M8 17.9 H16 V19.1 H8 Z M4.9 8 H6.1 V16 H4.9 Z M17.9 8 H19.1 V16 H17.9 Z",
                     "Vybrat všechny kotvy objektu", SelectAllAnchorsOfSelection));

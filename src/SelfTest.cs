@@ -295,7 +295,7 @@ public static class SelfTest
             Style = new Style
             {
                 Fill = Paint.None(), Stroke = Paint.Solid(Rgba.Black),
-                StrokeStyle = new StrokeStyle { Width = 14, Profile = StrokeProfile.Taper },
+                StrokeStyle = new StrokeStyle { Width = 14, Profile = WidthProfile.Taper },
             },
         };
         doc.Layers[0].Nodes.Add(np);
@@ -747,7 +747,7 @@ public static class SelfTest
         ed.Select(b.Id);
         // `b` was added last, so it starts on top. Sending it to the back should expose red at the
         // centre.
-        ed.ArrangeSelected(ArrangeOp.SendToBack);
+        ed.ArrangeSelected(ArrangeOp.ToBack);
         var bmp2 = WpfInterop.RenderToBitmap(ed.Doc);
         Check(r, Near(WpfInterop.GetPixel(bmp2, 50, 50), new Rgba(255, 0, 0)), "po přesunu dozadu červená");
         Finish(r);
