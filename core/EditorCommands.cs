@@ -302,6 +302,20 @@ public partial class Editor
         return count;
     });
 
+    /// <summary>Smaže vybrané kotvy; podcesta s méně než dvěma kotvami zmizí, cesta bez podcest také. Vrací počet kotev.</summary>
+    public int DeleteSelectedAnchors() => Do(() =>
+    {
+        var s = SelAnchors();
+        foreach (var (p, si, i) in s.OrderByDescending(a => a.A)) { p.Path.Subpaths[si].Anchors.RemoveAt(i); p.Shape = new(); }
+        foreach (var p in s.Select(a => a.P).Distinct())
+        {
+            p.Path.Subpaths.RemoveAll(sp => sp.Anchors.Count < 2);
+            if (p.Path.Subpaths.Count == 0) { Remove(p); SelectedIds.Remove(p.Id); }
+        }
+        if (s.Count > 0) AnchorSelection.Clear();
+        return s.Count;
+    });
+
     /// <summary>Vybrané kotvy na hladké (úchyty ve směru sousedů, třetina délky) nebo rohové (bez úchytů).</summary>
     public void ConvertSelectedAnchors(bool smooth) => Do(() =>
     {

@@ -263,24 +263,7 @@ public partial class MainWindow
         var ed = CurrentEditor;
         if (ed == null) return;
         if (ToolState.Shared.ActiveTool != Tool.DirectSelect || ed.AnchorSelection.Count == 0) { ed.DeleteSelected(); return; }
-        var anchors = ed.AnchorSelection.Distinct().OrderByDescending(a => a.Anchor).ToList();
-        ed.Commit("Smazat kotvy", () =>
-        {
-            foreach (var (id, s, i) in anchors)
-                if (ed.Doc.FindById(id) is PathNode { Locked: false } p && s < p.Path.Subpaths.Count && i < p.Path.Subpaths[s].Anchors.Count)
-                {
-                    p.Path.Subpaths[s].Anchors.RemoveAt(i);
-                    p.Shape = new();   // už to není parametrický tvar
-                }
-            // Podcesta s jedinou kotvou zmizí, cesta bez podcest také.
-            foreach (var p in anchors.Select(a => ed.Doc.FindById(a.NodeId)).OfType<PathNode>().Distinct().ToList())
-            {
-                p.Path.Subpaths.RemoveAll(sp => sp.Anchors.Count < 2);
-                if (p.Path.Subpaths.Count == 0 && ed.Doc.FindParentCollection(p) is var (c, k)) c.RemoveAt(k);
-            }
-        });
-        // Nový výběr zahodí neplatné kotvy a smazané uzly.
-        ed.SelectMany(ed.SelectedIds.Where(id => ed.Doc.FindById(id) != null).ToList());
+        ed.DeleteSelectedAnchors();
     }
 
     private void EditSelectAll_Click(object sender, RoutedEventArgs e) => CurrentEditor?.SelectAll();

@@ -122,6 +122,14 @@ public class EditorTests
         Assert.Equal(4, sp.Anchors.Count);
         ed.AnchorSelection.AddRange([(rect.Id, 0, 0), (rect.Id, 0, 1)]);
         Assert.False(ed.JoinSelectedAnchors());
+        // Smazání kotev: ze čtyř zbudou dvě, ze dvou žádná a cesta zmizí.
+        ed.AnchorSelection.Clear();
+        ed.AnchorSelection.AddRange([(rect.Id, 0, 0), (rect.Id, 0, 2)]);
+        Assert.Equal(2, ed.DeleteSelectedAnchors());
+        Assert.Equal(2, sp.Anchors.Count);
+        ed.AnchorSelection.AddRange([(rect.Id, 0, 0), (rect.Id, 0, 1)]);
+        Assert.Equal(2, ed.DeleteSelectedAnchors());
+        Assert.Empty(ed.Doc.Layers[0].Nodes);
     }
 
     [Fact]
@@ -251,7 +259,7 @@ public class EditorTests
         ed.AlignSelected(AlignMode.Left); ed.ArrangeSelected(ArrangeOp.ToFront); ed.GroupSelected(); ed.UngroupSelected();
         ed.SetFill(Paint.Solid(Blue)); ed.ApplyStyle("x", p => p.Style.EvenOdd = true); ed.ConvertSelectedAnchors(true);
         Assert.Equal(0, ed.SelectSame(true) + ed.CutSelectedAnchors() + ed.RoundSelectedCorners(5) + ed.SetPathClosed(false)
-            + ed.SimplifySelected(1) + ed.OffsetSelected(5) + ed.OutlineStrokeSelected() + ed.ReleaseClipMask());
+            + ed.SimplifySelected(1) + ed.DeleteSelectedAnchors() + ed.OffsetSelected(5) + ed.OutlineStrokeSelected() + ed.ReleaseClipMask());
         Assert.False(ed.JoinSelectedAnchors() || ed.BlendSelected(2) || ed.ApplyBoolOp(BoolOp.Union) || ed.MakeClipMask()
             || ed.RepeatTransform() || ed.MakeSymbol() != null);
         ed.ClearGuides();
