@@ -278,12 +278,12 @@ public partial class MainWindow
 
     // ---------------------------------------------------------------- snímky (--trialshot) ---
 
-    /// <summary>PNG všech otevřených oken programu na jejich místech (hlavní okno a dialogy nad ním) do složky z --trialshot.</summary>
+    /// <summary>Složka snímků, kterou dostal TrialShot.</summary>
+    private string _shotDir = "";
+
+    /// <summary>PNG všech otevřených oken programu na jejich místech (hlavní okno a dialogy nad ním) do složky z TrialShot.</summary>
     private void Shot(string fileName)
     {
-        var args = Environment.GetCommandLineArgs().ToList();
-        int i = args.IndexOf("--trialshot");
-        var dir = i >= 0 && i + 1 < args.Count ? args[i + 1] : Path.Combine(Path.GetTempPath(), "vectoredit_trial");
         var wins = Application.Current.Windows.OfType<Window>().Where(w => w.IsVisible).ToList();
         var dv = new DrawingVisual();
         using (var dc = dv.RenderOpen())
@@ -298,7 +298,7 @@ public partial class MainWindow
         all.Render(dv);
         var enc = new PngBitmapEncoder();
         enc.Frames.Add(BitmapFrame.Create(all));
-        using var fs = File.Create(Path.Combine(dir, fileName));
+        using var fs = File.Create(Path.Combine(_shotDir, fileName));
         enc.Save(fs);
     }
 }

@@ -314,7 +314,7 @@ public partial class MainWindow : Window
     /// </summary>
     public void TrialShot(string dir)
     {
-        IO.Directory.CreateDirectory(dir);
+        IO.Directory.CreateDirectory(_shotDir = dir);
         // A failure in the synchronous part is written to _ERR.txt in the target folder, and then
         // the app exits. Errors raised later in the timer tick are not caught here.
         try { TrialShotCore(dir); }
