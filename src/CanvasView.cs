@@ -86,7 +86,7 @@ public sealed partial class CanvasView : FrameworkElement
     }
 
     /// <summary>Dokument se změnil mimo historii (živé tažení): znovu sestavit kresbu.</summary>
-    private void Redraw() { _art = null; InvalidateVisual(); }
+    private void Redraw() { _art = null; _cells = null; InvalidateVisual(); }
 
     /// <summary>Znovu sestaví kresbu dokumentu z daných uzlů (průhlednost a viditelnost bere z jejich vrstev).</summary>
     public void SyncRenderDocument(Document doc, IEnumerable<SceneNode> nodes)
@@ -122,9 +122,10 @@ public sealed partial class CanvasView : FrameworkElement
         if (_ed.HasSelection) _ed.MoveSelected(dx, dy);
     }
 
-    /// <summary>Esc: zruší rozkreslenou cestu nebo tažené vodítko, jinak zruší výběr.</summary>
+    /// <summary>Esc: zruší tažení nástroje, rozkreslenou cestu nebo tažené vodítko, jinak zruší výběr.</summary>
     public void HandleEscape()
     {
+        if (ToolEscape()) return;
         if (_pen != null) { _pen = null; _penDrag = false; Status?.Invoke("Kreslení perem zrušeno."); InvalidateVisual(); }
         else if (_guideH != null) { _guideH = null; ReleaseMouseCapture(); InvalidateVisual(); }
         else _ed.DeselectAll();
@@ -225,6 +226,7 @@ public sealed partial class CanvasView : FrameworkElement
         if (_panning) { _panning = false; UpdateCursor(); }
         if (_guideH != null) { _guideH = null; InvalidateVisual(); }
         _penDrag = false;
+        if (_g != Drag.None) Finish();
     }
 
     protected override void OnMouseWheel(MouseWheelEventArgs e)
