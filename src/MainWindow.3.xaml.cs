@@ -412,6 +412,7 @@ public partial class MainWindow
     private void HelpLicense_Click(object sender, RoutedEventArgs e)
     {
         new LicenseDialog { Owner = this }.ShowDialog();
+        UpdateTrialBanner();
     }
 
     /// <summary>

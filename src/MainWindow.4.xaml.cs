@@ -18,6 +18,8 @@ public partial class MainWindow : Window
         // Keys typed into a text box must reach it as text, so no shortcut runs while one has
         // focus.
         if (Keyboard.FocusedElement is TextBox) return;
+        // Otevřená nabídka nebo rozbalovací seznam (písma, čárkování…) dostává šipky, písmena i Esc sám.
+        if (Keyboard.FocusedElement is MenuItem or System.Windows.Controls.ContextMenu or ComboBoxItem or ComboBox { IsDropDownOpen: true }) return;
 
         var view = CurrentView;
         if (view is null) return;

@@ -22,8 +22,8 @@ public partial class MainWindow
     /// <summary>Nový dokument z objektů VectorEdit nebo z obrázku ve schránce; plátno dostane jejich rozměr.</summary>
     private void FileNewFromClipboard_Click(object sender, RoutedEventArgs e)
     {
-        var json = ClipboardJson();
-        var img = json == null && Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
+        var img = Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
+        var json = img == null ? ClipboardJson() : null;
         if (json == null && img == null) { StatusHint.Text = "Ve schránce nejsou objekty ani obrázek."; return; }
         AddDocument(Document.New(AppSettings.Current.DefaultDocWidth, AppSettings.Current.DefaultDocHeight, "Ze schránky"), null);
         if (json != null) CurrentEditor!.PasteFromJson(json, 0, 0);
@@ -213,9 +213,17 @@ public partial class MainWindow
         return true;
     }
 
-    /// <summary>Objekty ze systémové schránky, jinak poslední kopie z tohoto programu.</summary>
-    private static string? ClipboardJson() =>
-        Clipboard.GetText() is var t && t.StartsWith(ClipboardPrefix) ? t[ClipboardPrefix.Length..] : _clipboardJson;
+    /// <summary>Objekty ze systémové schránky, jinak poslední kopie z tohoto programu (i když schránka nejde číst nebo text za předponou není dokument).</summary>
+    private static string? ClipboardJson()
+    {
+        try
+        {
+            var t = Clipboard.GetText();
+            if (t.StartsWith(ClipboardPrefix)) { DocIO.Deserialize(t[ClipboardPrefix.Length..]); return t[ClipboardPrefix.Length..]; }
+        }
+        catch { }
+        return _clipboardJson;
+    }
 
     private void EditPaste_Click(object sender, RoutedEventArgs e) => Paste(10);
     private void EditPasteInPlace_Click(object sender, RoutedEventArgs e) => Paste(0);

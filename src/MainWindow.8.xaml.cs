@@ -144,12 +144,13 @@ public partial class MainWindow
         if (ToolState.Shared.ActiveTarget == PaintTarget.Fill) s.Fill = make(s.Fill); else s.Stroke = make(s.Stroke);
     });
 
-    /// <summary>Úprava výběru: během tažení v panelu živě bez kroku (ten zapíše EndLive), jinak jako krok zpět.</summary>
+    /// <summary>Úprava výběru: během tažení v panelu živě bez kroku (ten zapíše EndLive), jinak jako krok zpět — jen když něco změnila
+    /// (opuštění pole hex nebo stejný vzorek dokument neoznačí jako změněný).</summary>
     private void EditSelection(string label, Action apply)
     {
         var ed = CurrentEditor!;
         if (_styleInteractive) { apply(); ed.RaiseChanged(); }
-        else ed.Commit(label, apply);
+        else { ed.BeginPreview(); apply(); ed.EndPreview(label); RefreshPanels(); }
     }
 
     private void BeginLive() { _styleInteractive = true; CurrentEditor?.BeginPreview(); }

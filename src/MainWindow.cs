@@ -471,6 +471,8 @@ public partial class MainWindow
             }
         };
         fontCombo.PreviewKeyDown += (_, e) => { if (fontCombo.IsDropDownOpen) active = true; };
+        // Klik do otevřeného seznamu vybírá jako kolečko: náhled na textu a při zavření písmo nástroje.
+        fontCombo.PreviewMouseLeftButtonDown += (_, _) => { if (fontCombo.IsDropDownOpen) active = changed = true; };
         fontCombo.DropDownClosed += (_, _) =>
         {
             // A list closed without browsing has nothing to commit or revert.
