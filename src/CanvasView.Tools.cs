@@ -371,7 +371,8 @@ public sealed partial class CanvasView
         }
         else if (HitLeaf(p) is { } leaf)
         {
-            if (!_ed.IsSelected(leaf.Id)) _ed.Select(leaf.Id, _shift);
+            // Kotvy nevybrané cesty hledá HitAnchor až po jejím výběru: klik na kotvu ji vybere, ne ohne segment.
+            if (!_ed.IsSelected(leaf.Id)) { _ed.Select(leaf.Id, _shift); if (HitAnchor(_downS) != null) { DirectDown(p); return; } }
             else if (!_shift) { sel.Clear(); InvalidateVisual(); }
             // Tažení segmentu ho ohne.
             if (leaf is PathNode pn && pn.Path.ClosestPoint(p) is { } c && c.Distance * _zoom <= 5)

@@ -86,7 +86,7 @@ public sealed partial class CanvasView : FrameworkElement
     }
 
     /// <summary>Dokument se změnil mimo historii (živé tažení): znovu sestavit kresbu.</summary>
-    private void Redraw() { _art = null; _cells = null; InvalidateVisual(); }
+    private void Redraw() { _art = null; _cells = null; _hoverCell = null; InvalidateVisual(); }
 
     /// <summary>Znovu sestaví kresbu dokumentu z daných uzlů (průhlednost a viditelnost bere z jejich vrstev).</summary>
     public void SyncRenderDocument(Document doc, IEnumerable<SceneNode> nodes)
@@ -106,14 +106,19 @@ public sealed partial class CanvasView : FrameworkElement
         return dg;
     }
 
-    public void UpdateCursor() => Cursor = ToolState.Shared.ActiveTool switch
+    // Okno ji volá po každé změně nástroje: úchyty a kotvy kreslí plátno podle nástroje, proto i překreslit.
+    public void UpdateCursor()
     {
-        Tool.Select or Tool.DirectSelect => Cursors.Arrow,
-        Tool.Pen or Tool.Pencil => Cursors.Pen,
-        Tool.Text => Cursors.IBeam,
-        Tool.Hand => Cursors.SizeAll,
-        _ => Cursors.Cross
-    };
+        Cursor = ToolState.Shared.ActiveTool switch
+        {
+            Tool.Select or Tool.DirectSelect => Cursors.Arrow,
+            Tool.Pen or Tool.Pencil => Cursors.Pen,
+            Tool.Text => Cursors.IBeam,
+            Tool.Hand => Cursors.SizeAll,
+            _ => Cursors.Cross
+        };
+        InvalidateVisual();
+    }
 
     // --- Příkazy z okna -----------------------------------------------------
 
