@@ -30,8 +30,15 @@ public abstract class SceneNode
     internal static RectD MapRect(RectD r, Mat3 m) =>
         RectD.FromPoints([m.Apply(r.TopLeft), m.Apply(new(r.Right, r.Y)), m.Apply(new(r.Right, r.Bottom)), m.Apply(new(r.X, r.Bottom))]);
     internal static RectD Rotated(RectD r, double deg, Vec2 c) => deg == 0 ? r : MapRect(r, Mat3.RotationAt(deg * Math.PI / 180, c));
-    // Úhel otočení matice ve stupních.
-    internal static double AngleOf(Mat3 m) => Math.Atan2(m.B, m.A) * 180 / Math.PI;
+    // Pos a otočení (°) rámu šířky w po transformaci. Zrcadlit text ani obrázek neumí: při zrcadlení
+    // se rám převrátí kolem své svislé osy, aby zůstal na místě.
+    internal static (Vec2, double) Place(Mat3 m, Vec2 pos, double w, double deg)
+    {
+        if (m.A * m.D - m.B * m.C >= 0) return (m.Apply(pos), deg + Math.Atan2(m.B, m.A) * 180 / Math.PI);
+        var (s, k) = Math.SinCos(deg * Math.PI / 180);
+        var x = -m.ApplyVector(new(k, s));
+        return (m.Apply(pos + new Vec2(k, s) * w), Math.Atan2(x.Y, x.X) * 180 / Math.PI);
+    }
 }
 
 /// <summary>Druh parametrického tvaru (None = volná cesta).</summary>
@@ -134,9 +141,9 @@ public class TextNode : SceneNode
 
     public override void Transform(Mat3 m)
     {
-        Pos = m.Apply(Pos);
+        if (MeasuredSize == default) Measure();
+        (Pos, Rotation) = Place(m, Pos, MeasuredSize.X, Rotation);
         FontSize *= m.ScaleFactor;
-        Rotation += AngleOf(m);
         OnPath?.Transform(m);
         Measure();
     }
@@ -203,10 +210,9 @@ public class ImageNode : SceneNode
     // Šířka a výška se násobí měřítkem matice v každé ose.
     public override void Transform(Mat3 m)
     {
-        Pos = m.Apply(Pos);
+        (Pos, Rotation) = Place(m, Pos, Width, Rotation);
         Width *= m.ApplyVector(new(1, 0)).Length;
         Height *= m.ApplyVector(new(0, 1)).Length;
-        Rotation += AngleOf(m);
     }
 
     public override SceneNode Clone() => (SceneNode)MemberwiseClone();

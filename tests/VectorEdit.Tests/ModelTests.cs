@@ -86,5 +86,7 @@ public class ModelTests
         t.Transform(Mat3.Scale(2, 2));
         Assert.Equal(40, t.FontSize, 6);
         Assert.Equal(2 * w, t.GetBounds().Width, 6);
+        t.Transform(Mat3.ScaleAt(1, -1, t.GetBounds().Center)); // převrácení nechá text na místě
+        Assert.Equal(0, t.GetBounds().Y, 6);
     }
 }
