@@ -9,7 +9,6 @@ public class Layer
     public string Name { get; set; } = "";
     public List<SceneNode> Nodes { get; set; } = [];
     public bool Visible { get; set; } = true;
-    public bool Locked { get; set; }
     public double Opacity { get; set; } = 1;
 }
 
@@ -76,6 +75,6 @@ public class Document
     }
 
     /// <summary>Nejvyšší viditelný a odemčený uzel nejvyšší úrovně (ve viditelné odemčené vrstvě) zasažený v p.</summary>
-    public SceneNode? HitTestTop(Vec2 p, double tolerance) => Layers.Where(l => l.Visible && !l.Locked)
+    public SceneNode? HitTestTop(Vec2 p, double tolerance) => Layers.Where(l => l.Visible)
         .SelectMany(l => l.Nodes).Reverse().FirstOrDefault(n => n.Visible && !n.Locked && n.HitTest(p, tolerance));
 }

@@ -138,8 +138,12 @@ public partial class Editor(Document doc)
         _ => "Obrázek",
     } + " " + node.Id;
 
-    // Odemčené vybrané uzly; Sorted v pořadí dokumentu (odspodu nahoru).
-    List<SceneNode> Targets() => [.. SelectedNodes().Where(n => !n.Locked)];
+    // Odemčené vybrané uzly bez těch, jejichž předek je také vybraný; Sorted v pořadí dokumentu (odspodu nahoru).
+    List<SceneNode> Targets()
+    {
+        var sel = SelectedNodes();
+        return [.. sel.Where(n => !n.Locked && !sel.Any(o => o != n && o.SelfAndDescendants().Contains(n)))];
+    }
 
     List<SceneNode> Sorted()
     {

@@ -329,7 +329,7 @@ public sealed partial class CanvasView
     // Rámeček: objekty nejvyšší úrovně, jejichž ohraničení ho protíná; u přímého výběru kotvy uvnitř.
     private void MarqueeSelect(RectD r)
     {
-        var top = _ed.Doc.Layers.Where(l => l.Visible && !l.Locked).SelectMany(l => l.Nodes).Where(n => n.Visible && !n.Locked);
+        var top = _ed.Doc.Layers.Where(l => l.Visible).SelectMany(l => l.Nodes).Where(n => n.Visible && !n.Locked);
         if (ToolState.Shared.ActiveTool != Tool.DirectSelect) { _ed.SelectMany(top.Where(n => n.GetBounds().IntersectsWith(r)).Select(n => n.Id), _shift); return; }
         var hits = top.SelectMany(n => n.SelfAndDescendants()).OfType<PathNode>()
             .SelectMany(n => n.Path.Subpaths.SelectMany((sp, s) => sp.Anchors.Select((a, i) => (n.Id, s, i, a.Pos)))).Where(h => r.Contains(h.Pos)).ToList();
@@ -393,7 +393,7 @@ public sealed partial class CanvasView
     // Rozstřihne cestu v bodě kliku: nejdřív vybrané cesty, pak nejvyšší zasažená.
     private void Cut(Vec2 p)
     {
-        var paths = _ed.SelectedNodes().Concat(_ed.Doc.Layers.Where(l => l.Visible && !l.Locked).SelectMany(l => l.Nodes).Reverse().Where(n => n.Visible))
+        var paths = _ed.SelectedNodes().Concat(_ed.Doc.Layers.Where(l => l.Visible).SelectMany(l => l.Nodes).Reverse().Where(n => n.Visible))
             .SelectMany(n => n.SelfAndDescendants()).OfType<PathNode>();
         foreach (var n in paths)
             if (!n.Locked && n.Path.ClosestPoint(p) is { } c && c.Distance * _zoom <= 6)

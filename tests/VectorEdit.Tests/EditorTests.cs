@@ -29,6 +29,11 @@ public class EditorTests
         Assert.Equal(new RectD(120, 70, 60, 60), ed.Doc.FindById(n.Id)!.GetBounds());
         Assert.True(ed.RepeatTransform());
         Assert.Equal(new Vec2(220, 120), ed.Doc.FindById(n.Id)!.GetBounds().TopLeft);
+        // Vybraná skupina i její člen (z panelu vrstev): člen se posune jen jednou.
+        ed.GroupSelected();
+        ed.Select(n.Id, true);
+        ed.MoveSelected(10, 0);
+        Assert.Equal(230, ed.Doc.FindById(n.Id)!.GetBounds().X);
     }
 
     [Fact]
