@@ -65,7 +65,7 @@ public partial class Editor(Document doc)
     public void BeginPreview() => _preview = DocIO.Serialize(Doc);
 
     /// <summary>Konec náhledu: celé tažení se zapíše jako jeden krok zpět (pokud něco změnilo).</summary>
-    public void EndPreview(string label)
+    public void EndPreview()
     {
         if (_preview != null && _preview != DocIO.Serialize(Doc)) Push(_preview);
         _preview = null;
@@ -164,6 +164,9 @@ public partial class Editor(Document doc)
     (List<SceneNode> C, int I) Slot(SceneNode n) => Doc.FindParentCollection(n)!.Value;
 
     void Remove(SceneNode n) => Slot(n).C.Remove(n);
+
+    // Vloží k těsně nad n a jeho id přidá do ids.
+    void Above(SceneNode n, SceneNode k, List<int> ids) { var (c, i) = Slot(n); c.Insert(i + 1, k); ids.Add(k.Id); }
 
     // Nová id (all = všem uzlům podstromu, jinak jen těm s Id 0).
     SceneNode Fresh(SceneNode n, bool all = true)

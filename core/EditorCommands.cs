@@ -29,9 +29,7 @@ public partial class Editor
             {
                 var k = Fresh(n.Clone());
                 Move(k, new(dx, dy));
-                var (c, i) = Slot(n);
-                c.Insert(i + 1, k);
-                ids.Add(k.Id);
+                Above(n, k, ids);
             }
             return ids.Count;
         }) > 0) SelectMany(ids);
@@ -69,7 +67,7 @@ public partial class Editor
         horizontal ? "Převrátit vodorovně" : "Převrátit svisle");
 
     /// <summary>Zarovná uzly k ohraničení výběru, nebo k aktivnímu plátnu.</summary>
-    public void AlignSelected(AlignMode mode, bool toCanvas = false)
+    public void AlignSelected(AlignMode mode, bool toCanvas)
     {
         var r = toCanvas ? Doc.ActiveBoard.Rect : SelectionBounds();
         Do(() =>
@@ -387,12 +385,7 @@ public partial class Editor
             foreach (var p in SelPaths())
                 if (!p.Path.IsEmpty && p.Path.Subpaths.All(s => s.Closed)
                     && OffsetOps.OffsetPath(p.Path, distance, LineJoin.Miter, 4) is { IsEmpty: false } r)
-                {
-                    var k = new PathNode { Id = Doc.TakeId(), Path = r, Style = p.Style.Clone() };
-                    var (c, i) = Slot(p);
-                    c.Insert(i + 1, k);
-                    ids.Add(k.Id);
-                }
+                    Above(p, new PathNode { Id = Doc.TakeId(), Path = r, Style = p.Style.Clone() }, ids);
             return ids.Count;
         }) > 0) SelectMany(ids);
         return ids.Count;
@@ -472,13 +465,8 @@ public partial class Editor
         Commit(sub ? "Tvarovač: odebrat" : "Tvarovač: sloučit", () =>
         {
             if (!sub)
-            {
-                var m = new PathNode { Id = Doc.TakeId(), Path = PathOps.Apply(BoolOp.Union, [.. chosen.Select(c => c.Region)]),
-                    Style = sources[hit[0]].Style.Clone() };
-                var (c, i) = Slot(sources[hit[0]]);
-                c.Insert(i + 1, m);
-                ids.Add(m.Id);
-            }
+                Above(sources[hit[0]], new PathNode { Id = Doc.TakeId(), Path = PathOps.Apply(BoolOp.Union, [.. chosen.Select(c => c.Region)]),
+                    Style = sources[hit[0]].Style.Clone() }, ids);
             foreach (var i in hit)
             {
                 var s = sources[i];

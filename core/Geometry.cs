@@ -67,7 +67,6 @@ public enum AnchorType { Corner, Smooth }
 /// <summary>Kotva cesty; úchyty jsou posuny vůči Pos.</summary>
 public class Anchor
 {
-    public Anchor() { }
     public Anchor(Vec2 pos) => Pos = pos;
     public Vec2 Pos { get; set; }
     public Vec2 HandleIn { get; set; }
@@ -179,27 +178,6 @@ public class VectorPath
             }
         return evenOdd ? cross % 2 == 1 : wind != 0;
     }
-
-    /// <summary>Nejmenší vzdálenost k obrysu; uzavírací úsek jen u uzavřených kontur.</summary>
-    public double DistanceToOutline(Vec2 p)
-    {
-        var best = double.MaxValue;
-        foreach (var sp in Subpaths)
-        {
-            var poly = sp.Flatten(0.25);
-            if (poly.Count == 1) best = Math.Min(best, poly[0].DistanceTo(p));
-            for (int i = 0; i < (sp.Closed ? poly.Count : poly.Count - 1); i++)
-            {
-                Vec2 a = poly[i], ab = poly[(i + 1) % poly.Count] - a;
-                var l = ab.Dot(ab);
-                best = Math.Min(best, p.DistanceTo(a + ab * (l > 0 ? Math.Clamp((p - a).Dot(ab) / l, 0, 1) : 0)));
-            }
-        }
-        return best;
-    }
-
-    public static VectorPath FromPolygons(IEnumerable<IReadOnlyList<Vec2>> polys) =>
-        new(polys.Select(p => new Subpath { Closed = true, Anchors = p.Select(v => new Anchor(v)).ToList() }));
 }
 
 /// <summary>Továrny parametrických tvarů.</summary>

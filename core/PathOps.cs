@@ -12,21 +12,19 @@ public static class PathOps
 
     // křivky se zploští a jdou do Clipper2 jako polygony (každá podcesta uzavřená)
     internal static PathD ToPathD(IEnumerable<Vec2> pts) => new(pts.Select(v => new PointD(v.X, v.Y)));
-    internal static PathsD ToPaths(VectorPath p) => new(p.FlattenAll(Tol).Where(l => l.Count > 2).Select(ToPathD));
     internal static VectorPath ToPath(PathsD ps) =>
-        VectorPath.FromPolygons(ps.Where(p => p.Count > 2).Select(p => p.Select(q => new Vec2(q.x, q.y)).ToList()));
-    internal static PathsD Fill(VectorPath p, bool evenOdd = false) =>
-        Clipper.Union(ToPaths(p), evenOdd ? FillRule.EvenOdd : FillRule.NonZero);
+        new(ps.Where(p => p.Count > 2).Select(p => new Subpath { Closed = true, Anchors = p.ConvertAll(q => new Anchor(new(q.x, q.y))) }));
+    internal static PathsD Fill(VectorPath p) => Clipper.Union(new PathsD(p.FlattenAll(Tol).Where(l => l.Count > 2).Select(ToPathD)), FillRule.NonZero);
 
     /// <summary>Cesty zdola nahoru; Subtract = první minus sjednocení ostatních, Exclude = XOR všech.</summary>
-    public static VectorPath Apply(BoolOp op, IReadOnlyList<VectorPath> paths, bool evenOdd = false)
+    public static VectorPath Apply(BoolOp op, IReadOnlyList<VectorPath> paths)
     {
         var ct = op switch
         {
             BoolOp.Union => ClipType.Union, BoolOp.Subtract => ClipType.Difference,
             BoolOp.Intersect => ClipType.Intersection, _ => ClipType.Xor,
         };
-        var ps = paths.Select(p => Fill(p, evenOdd)).ToList();
+        var ps = paths.Select(Fill).ToList();
         return ToPath(ps.Skip(1).Aggregate(ps[0], (a, b) => Clipper.BooleanOp(ct, a, b, FillRule.NonZero)));
     }
 

@@ -88,7 +88,7 @@ public class PathNode : SceneNode
     /// <summary>Výplň podle pravidla (je-li vidět), tah do poloviny šířky + tolerance (je-li vidět).</summary>
     public override bool HitTest(Vec2 p, double tol) => GetBounds().Inflate(tol).Contains(p)
         && (Style.Fill.IsVisible && Path.Contains(p, Style.EvenOdd)
-            || Style.Stroke.IsVisible && Path.DistanceToOutline(p) <= Style.StrokeStyle.Width / 2 + tol);
+            || Style.Stroke.IsVisible && Path.ClosestPoint(p)?.Distance <= Style.StrokeStyle.Width / 2 + tol);
 }
 
 /// <summary>Zarovnání textu.</summary>

@@ -37,7 +37,7 @@ public sealed partial class CanvasView
     // Nejhlubší zasažený objekt (i uvnitř skupiny).
     private SceneNode? HitLeaf(Vec2 p) => HitTop(p)?.SelfAndDescendants().LastOrDefault(n => n is not GroupNode && n.Visible && n.HitTest(p, Tol));
 
-    private void ToolDown(Tool t, Vec2 p, MouseButtonEventArgs e)
+    private void ToolDown(Tool t, Vec2 p)
     {
         (_g, _moved, _p0, _cur, _orig, _shift, _alt) = (Drag.None, false, p, p, [], Mod(ModifierKeys.Shift), Mod(ModifierKeys.Alt));
         _smart.Clear();
@@ -108,7 +108,7 @@ public sealed partial class CanvasView
         InvalidateVisual();
     }
 
-    private void ToolUp(Tool t, Vec2 p, MouseButtonEventArgs e)
+    private void ToolUp(Tool t)
     {
         if (t == Tool.Hand) UpdateCursor();
         Finish();
@@ -406,7 +406,7 @@ public sealed partial class CanvasView
                 _ed.AnchorSelection.Add((n.Id, c.Subpath, i));
                 bool cut = _ed.CutSelectedAnchors() > 0;
                 if (cut) _ed.History.PopLast();
-                _ed.EndPreview("Nůžky");
+                _ed.EndPreview();
                 Status?.Invoke(cut ? "Cesta rozstřižena." : "Konec otevřené cesty nelze rozstřihnout.");
                 return;
             }
@@ -595,11 +595,6 @@ public sealed partial class CanvasView
             }
         dc.Pop();
         var sg = Frozen(new Pen(Brushes.Magenta, 1));
-        foreach (var (v, at) in _smart)
-        {
-            var q = DocToScreen(new Vec2(at, at));
-            if (v) dc.DrawLine(sg, new Point(q.X, 0), new Point(q.X, ActualHeight));
-            else dc.DrawLine(sg, new Point(0, q.Y), new Point(ActualWidth, q.Y));
-        }
+        foreach (var (v, at) in _smart) DrawGuide(dc, !v, at, sg);
     }
 }

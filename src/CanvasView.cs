@@ -171,7 +171,7 @@ public sealed partial class CanvasView : FrameworkElement
         {
             // Dvojklik perem by přidal kotvu na stejné místo.
             case Tool.Pen: if (e.ClickCount == 1) PenDown(p); break;
-            default: if (e.ClickCount == 2) ToolDoubleClick(t, p); else ToolDown(t, p, e); break;
+            default: if (e.ClickCount == 2) ToolDoubleClick(t, p); else ToolDown(t, p); break;
         }
     }
 
@@ -216,7 +216,7 @@ public sealed partial class CanvasView : FrameworkElement
             switch (t)
             {
                 case Tool.Pen: _penDrag = false; break;
-                default: ToolUp(t, ScreenToDoc(e.GetPosition(this)), e); break;
+                default: ToolUp(t); break;
             }
         }
         else return;
@@ -344,7 +344,6 @@ public sealed partial class CanvasView : FrameworkElement
         var doc = _ed.Doc;
         var st = AppSettings.Current;
         var tool = ToolState.Shared.ActiveTool;
-        double W = ActualWidth, H = ActualHeight;
         _acc = Frozen(new SolidColorBrush(Theming.Token("C.Accent")));
         _accPen = Frozen(new Pen(_acc, 1));
         var view = new MatrixTransform(_zoom, 0, 0, _zoom, _pan.X, _pan.Y);
@@ -362,7 +361,7 @@ public sealed partial class CanvasView : FrameworkElement
             dc.DrawRectangle(board, b == doc.ActiveBoard ? _accPen : frame, r);
             dc.DrawText(new FormattedText(b.Name, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 11, dim, dpi), new Point(r.X, r.Y - 16));
         }
-        if (st.ShowGrid) DrawGrid(dc, st, W, H);
+        if (st.ShowGrid) DrawGrid(dc, st);
 
         dc.PushTransform(view);
         dc.DrawDrawing(_art ??= BuildArt(doc, doc.Nodes));
@@ -380,8 +379,8 @@ public sealed partial class CanvasView : FrameworkElement
         dc.Pop();
 
         var guidePen = Frozen(new Pen(new SolidColorBrush(Color.FromRgb(0, 200, 230)), 1));
-        if (st.ShowGuides) foreach (var g in doc.Guides) DrawGuide(g.Horizontal, g.Position, guidePen);
-        if (_guideH is bool gh && _guideIn) DrawGuide(gh, _guidePos, _accPen);
+        if (st.ShowGuides) foreach (var g in doc.Guides) DrawGuide(dc, g.Horizontal, g.Position, guidePen);
+        if (_guideH is bool gh && _guideIn) DrawGuide(dc, gh, _guidePos, _accPen);
 
         if (tool == Tool.Select && sel.Count > 0) DrawHandles(dc, _ed.SelectionBounds());
         if (tool is Tool.DirectSelect or Tool.Pen)
@@ -396,19 +395,20 @@ public sealed partial class CanvasView : FrameworkElement
             for (int i = 0; i < _pen.Count; i++)
                 DrawAnchor(dc, _pen[i], i == 0 && _pen.Count >= 2 && (DocToScreen(_pen[0].Pos) - DocToScreen(_hover)).Length <= 6, i == _pen.Count - 1);
         RenderToolOverlay(dc);
+    }
 
-        void DrawGuide(bool horizontal, double pos, Pen pen)
-        {
-            var q = DocToScreen(new Vec2(pos, pos));
-            if (horizontal) { double y = Math.Round(q.Y) + 0.5; dc.DrawLine(pen, new Point(0, y), new Point(W, y)); }
-            else { double x = Math.Round(q.X) + 0.5; dc.DrawLine(pen, new Point(x, 0), new Point(x, H)); }
-        }
+    /// <summary>Čára přes celé plátno: vodorovná v y = pos, jinak svislá v x = pos (zarovnaná na pixely).</summary>
+    private void DrawGuide(DrawingContext dc, bool horizontal, double pos, Pen pen)
+    {
+        var q = DocToScreen(new Vec2(pos, pos));
+        if (horizontal) { double y = Math.Round(q.Y) + 0.5; dc.DrawLine(pen, new Point(0, y), new Point(ActualWidth, y)); }
+        else { double x = Math.Round(q.X) + 0.5; dc.DrawLine(pen, new Point(x, 0), new Point(x, ActualHeight)); }
     }
 
     /// <summary>Mřížka po GridSize, každá GridSubdivisions-tá čára hlavní; při oddálení řidší.</summary>
-    private void DrawGrid(DrawingContext dc, AppSettings st, double W, double H)
+    private void DrawGrid(DrawingContext dc, AppSettings st)
     {
-        double step = st.GridSize;
+        double W = ActualWidth, H = ActualHeight, step = st.GridSize;
         int per = Math.Max(1, st.GridSubdivisions);
         if (step * _zoom < 6) { step *= per; per = 1; }
         while (step * _zoom < 6) step *= 2;

@@ -90,7 +90,7 @@ public partial class MainWindow
         AutoSave.Remove(ed);
         DocTabs.Items.Remove(tab);
         if (DocTabs.Items.Count == 0)
-            AddDocument(Document.New(AppSettings.Current.DefaultDocWidth, AppSettings.Current.DefaultDocHeight, "Bez názvu"), null);
+            AddDocument(Document.New(AppSettings.Current.DefaultDocWidth, AppSettings.Current.DefaultDocHeight), null);
     }
 
     /// <summary>Dotaz na uložení změn; true = dokument lze zavřít.</summary>

@@ -30,38 +30,38 @@ public partial class MainWindow
         for (int i = 0; i < kinds.Length; i++)
         {
             var k = (PaintKind)i;
-            _paintKindSegs.Add(MakeSegment(kinds[i], false, () => SetPaint("Druh barvy", p => ToKind(p, k))));
+            _paintKindSegs.Add(MakeSegment(kinds[i], false, () => SetPaint(p => ToKind(p, k))));
             PaintKindHost.Children.Add(_paintKindSegs[i]);
         }
         string[] caps = ["Rovné", "Kulaté", "Hranaté"];
         for (int i = 0; i < caps.Length; i++)
         {
             var cap = (LineCap)i;
-            _capToggles.Add(MakeSegment(caps[i], false, () => ChangeStyle("Konce tahu", s => s.StrokeStyle.Cap = cap)));
+            _capToggles.Add(MakeSegment(caps[i], false, () => ChangeStyle(s => s.StrokeStyle.Cap = cap)));
             CapHost.Children.Add(_capToggles[i]);
         }
         DashCombo.ItemsSource = DashPresets.Select(d => d.name).ToList();
         DashCombo.SelectionChanged += (_, _) =>
         {
-            if (DashCombo.SelectedIndex >= 0) ChangeStyle("Čárkování", s => s.StrokeStyle.Dashes = [.. DashPresets[DashCombo.SelectedIndex].pattern]);
+            if (DashCombo.SelectedIndex >= 0) ChangeStyle(s => s.StrokeStyle.Dashes = [.. DashPresets[DashCombo.SelectedIndex].pattern]);
         };
-        ArrowStartCombo.SelectionChanged += (_, _) => ChangeStyle("Šipky", s => s.StrokeStyle.ArrowStart = (LineEnding)ArrowStartCombo.SelectedIndex);
-        ArrowEndCombo.SelectionChanged += (_, _) => ChangeStyle("Šipky", s => s.StrokeStyle.ArrowEnd = (LineEnding)ArrowEndCombo.SelectedIndex);
-        ProfileCombo.SelectionChanged += (_, _) => ChangeStyle("Profil tahu", s => s.StrokeStyle.Profile = (WidthProfile)ProfileCombo.SelectedIndex);
-        StrokeWidthSlider.ValueChanged += (_, e) => ChangeStyle("Šířka tahu", s => s.StrokeStyle.Width = Math.Round(e.NewValue, 1));
+        ArrowStartCombo.SelectionChanged += (_, _) => ChangeStyle(s => s.StrokeStyle.ArrowStart = (LineEnding)ArrowStartCombo.SelectedIndex);
+        ArrowEndCombo.SelectionChanged += (_, _) => ChangeStyle(s => s.StrokeStyle.ArrowEnd = (LineEnding)ArrowEndCombo.SelectedIndex);
+        ProfileCombo.SelectionChanged += (_, _) => ChangeStyle(s => s.StrokeStyle.Profile = (WidthProfile)ProfileCombo.SelectedIndex);
+        StrokeWidthSlider.ValueChanged += (_, e) => ChangeStyle(s => s.StrokeStyle.Width = Math.Round(e.NewValue, 1));
         OpacitySlider.ValueChanged += (_, e) => SetOpacity(e.NewValue / 100);
         // Tažení posuvníku, barvy nebo zarážky je jediný krok zpět.
-        foreach (var (sl, label) in new[] { (StrokeWidthSlider, "Šířka tahu"), (OpacitySlider, "Krytí") })
+        foreach (var sl in new[] { StrokeWidthSlider, OpacitySlider })
         {
             sl.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler((_, _) => BeginLive()), true);
-            sl.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, _) => EndLive(label)), true);
+            sl.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, _) => EndLive()), true);
         }
         MainColorPicker.ColorChanged += ApplyColor;
         MainColorPicker.DragStarted += BeginLive;
-        MainColorPicker.DragCompleted += () => EndLive("Barva");
+        MainColorPicker.DragCompleted += EndLive;
         MainGradientBar.DragStarted += BeginLive;
-        MainGradientBar.DragCompleted += () => EndLive("Přechod");
-        MainGradientBar.StopsChanged += () => SetPaint("Přechod", p => { var q = p.Clone(); q.Stops = CloneStops(MainGradientBar.Stops); return q; });
+        MainGradientBar.DragCompleted += EndLive;
+        MainGradientBar.StopsChanged += () => SetPaint(p => { var q = p.Clone(); q.Stops = CloneStops(MainGradientBar.Stops); return q; });
         MainGradientBar.SelectedStopChanged += s => { if (s != null) MainColorPicker.Color = s.Color; };
         BuildSwatchesPanel();
     }
@@ -121,7 +121,7 @@ public partial class MainWindow
         .Where(n => !n.Locked && n is PathNode or TextNode).Distinct().ToList() ?? [];
 
     /// <summary>Změna stylu nástroje a vybraných cest (texty mají jen výplň); bez výběru jen nástroj.</summary>
-    private void ChangeStyle(string label, Action<Style> change, bool texts = true)
+    private void ChangeStyle(Action<Style> change, bool texts = true)
     {
         if (_refreshingPanels) return;
         var ts = ToolState.Shared;
@@ -130,7 +130,7 @@ public partial class MainWindow
         (ts.CurrentFill, ts.CurrentStroke, ts.CurrentStrokeStyle) = (tool.Fill, tool.Stroke, tool.StrokeStyle);
         var nodes = Styled();
         if (nodes.Count == 0) { ts.RaiseStyleChanged(); return; }
-        EditSelection(label, () =>
+        EditSelection(() =>
         {
             foreach (var n in nodes)
                 if (n is PathNode p) change(p.Style);
@@ -139,28 +139,28 @@ public partial class MainWindow
     }
 
     /// <summary>Nová malba cíle (výplň nebo tah) z původní; make vrací vždy nový objekt.</summary>
-    private void SetPaint(string label, Func<Paint, Paint> make) => ChangeStyle(label, s =>
+    private void SetPaint(Func<Paint, Paint> make) => ChangeStyle(s =>
     {
         if (ToolState.Shared.ActiveTarget == PaintTarget.Fill) s.Fill = make(s.Fill); else s.Stroke = make(s.Stroke);
     });
 
     /// <summary>Úprava výběru: během tažení v panelu živě bez kroku (ten zapíše EndLive), jinak jako krok zpět — jen když něco změnila
     /// (opuštění pole hex nebo stejný vzorek dokument neoznačí jako změněný).</summary>
-    private void EditSelection(string label, Action apply)
+    private void EditSelection(Action apply)
     {
         var ed = CurrentEditor!;
         if (_styleInteractive) { apply(); ed.RaiseChanged(); }
-        else { ed.BeginPreview(); apply(); ed.EndPreview(label); RefreshPanels(); }
+        else { ed.BeginPreview(); apply(); ed.EndPreview(); RefreshPanels(); }
     }
 
     private void BeginLive() { _styleInteractive = true; CurrentEditor?.BeginPreview(); }
-    private void EndLive(string label) { _styleInteractive = false; CurrentEditor?.EndPreview(label); RefreshPanels(); }
+    private void EndLive() { _styleInteractive = false; CurrentEditor?.EndPreview(); RefreshPanels(); }
 
     /// <summary>Barva z výběru barvy nebo vzorku: vybraná zarážka přechodu, barva vzorku, jinak plná barva.</summary>
     private void ApplyColor(Rgba c)
     {
         if (MainGradientBar.Visibility == Visibility.Visible && MainGradientBar.SelectedStop != null) MainGradientBar.SetSelectedColor(c);
-        else SetPaint("Barva", p => { var q = p.Kind == PaintKind.Pattern ? p.Clone() : Paint.Solid(c); q.Color = c; return q; });
+        else SetPaint(p => { var q = p.Kind == PaintKind.Pattern ? p.Clone() : Paint.Solid(c); q.Color = c; return q; });
     }
 
     /// <summary>Jiný druh malby; přechod si ponechá dosavadní zarážky, nový začíná aktuální barvou.</summary>
@@ -182,11 +182,11 @@ public partial class MainWindow
     private void SetOpacity(double v)
     {
         var ns = CurrentEditor?.SelectedNodes() ?? [];
-        if (!_refreshingPanels && ns.Count > 0) EditSelection("Krytí", () => ns.ForEach(n => n.Opacity = v));
+        if (!_refreshingPanels && ns.Count > 0) EditSelection(() => ns.ForEach(n => n.Opacity = v));
     }
 
     private void SwapPaints_Click(object sender, RoutedEventArgs e) =>
-        ChangeStyle("Prohodit výplň a tah", s => (s.Fill, s.Stroke) = (s.Stroke, s.Fill), texts: false);
+        ChangeStyle(s => (s.Fill, s.Stroke) = (s.Stroke, s.Fill), texts: false);
 
     /// <summary>Výchozí a vlastní vzorky; klik barvu použije jako z výběru barvy.</summary>
     private void BuildSwatchesPanel()
@@ -297,9 +297,6 @@ public partial class MainWindow
             }
         var all = new RenderTargetBitmap((int)Math.Ceiling(dv.ContentBounds.Right), (int)Math.Ceiling(dv.ContentBounds.Bottom), 96, 96, PixelFormats.Pbgra32);
         all.Render(dv);
-        var enc = new PngBitmapEncoder();
-        enc.Frames.Add(BitmapFrame.Create(all));
-        using var fs = File.Create(Path.Combine(_shotDir, fileName));
-        enc.Save(fs);
+        File.WriteAllBytes(Path.Combine(_shotDir, fileName), PngBytes(all));
     }
 }

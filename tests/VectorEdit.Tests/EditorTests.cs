@@ -65,7 +65,7 @@ public class EditorTests
         var p = (PathNode)ed.Doc.FindById(n.Id)!;
         p.Style.Fill = Paint.Solid(new Rgba(1, 2, 3));
         p.Style.Fill = Paint.Solid(new Rgba(4, 5, 6));
-        ed.EndPreview("Barva");
+        ed.EndPreview();
         ed.Undo();
         Assert.Equal(Blue, ((PathNode)ed.Doc.FindById(n.Id)!).Style.Fill.Color);
     }
@@ -261,7 +261,7 @@ public class EditorTests
         ed.DeselectAll();
         var before = DocIO.Serialize(ed.Doc);
         ed.MoveSelected(5, 5); ed.FlipSelected(true); ed.DuplicateSelected(5, 5); ed.DeleteSelected();
-        ed.AlignSelected(AlignMode.Left); ed.ArrangeSelected(ArrangeOp.ToFront); ed.GroupSelected(); ed.UngroupSelected();
+        ed.AlignSelected(AlignMode.Left, false); ed.ArrangeSelected(ArrangeOp.ToFront); ed.GroupSelected(); ed.UngroupSelected();
         ed.SetFill(Paint.Solid(Blue)); ed.ApplyStyle("x", p => p.Style.EvenOdd = true); ed.ConvertSelectedAnchors(true);
         Assert.Equal(0, ed.SelectSame(true) + ed.CutSelectedAnchors() + ed.RoundSelectedCorners(5) + ed.SetPathClosed(false)
             + ed.SimplifySelected(1) + ed.DeleteSelectedAnchors() + ed.OffsetSelected(5) + ed.OutlineStrokeSelected() + ed.ReleaseClipMask());

@@ -81,7 +81,7 @@ public class PathOpsTests
         var m = LineEndingGeometry.Compute(Shapes.Line(new Vec2(40, 20), new Vec2(160, 20)), arrow).ToList();
         Assert.Equal([LineEnding.Dot, LineEnding.Arrow], m.Select(k => k.Kind));
         Assert.True(m[0].Center.DistanceTo(new Vec2(36, 20)) < m[0].Radius);
-        var tri = VectorPath.FromPolygons([new List<Vec2> { m[1].A, m[1].B, m[1].C }]);
+        var tri = new VectorPath(new Subpath { Closed = true, Anchors = [new(m[1].A), new(m[1].B), new(m[1].C)] });
         Assert.True(In(tri, 170, 20) && !In(tri, 190, 20));
     }
 
