@@ -138,17 +138,17 @@ public partial class Editor(Document doc)
         _ => "Obrázek",
     } + " " + node.Id;
 
-    // Odemčené vybrané uzly bez těch, jejichž předek je také vybraný; Sorted v pořadí dokumentu (odspodu nahoru).
-    List<SceneNode> Targets()
+    // Odemčené (s locked i zamčené) vybrané uzly bez těch, jejichž předek je také vybraný; Sorted v pořadí dokumentu (odspodu nahoru).
+    List<SceneNode> Targets(bool locked = false)
     {
         var sel = SelectedNodes();
-        return [.. sel.Where(n => !n.Locked && !sel.Any(o => o != n && o.SelfAndDescendants().Contains(n)))];
+        return [.. sel.Where(n => (locked || !n.Locked) && !sel.Any(o => o != n && o.SelfAndDescendants().Contains(n)))];
     }
 
-    List<SceneNode> Sorted()
+    List<SceneNode> Sorted(bool locked = false)
     {
         var all = Doc.AllNodes().ToList();
-        return [.. Targets().OrderBy(all.IndexOf)];
+        return [.. Targets(locked).OrderBy(all.IndexOf)];
     }
 
     // Cesty ve výběru včetně vnořených ve skupinách.

@@ -99,6 +99,9 @@ public partial class Editor
         foreach (var n in ns)
         {
             var (c, i) = Slot(n);
+            // O krok jen přes nevybraného souseda; uzel u kraje a za ním stojící vybrané zůstanou.
+            int j = op == ArrangeOp.Forward ? i + 1 : i - 1;
+            if (op is ArrangeOp.Forward or ArrangeOp.Backward && (j < 0 || j >= c.Count || ns.Contains(c[j]))) continue;
             c.RemoveAt(i);
             c.Insert(op switch
             {
@@ -435,11 +438,12 @@ public partial class Editor
     static Paint Mix(Paint a, Paint b, double t) => a.Kind == PaintKind.Solid && b.Kind == PaintKind.Solid
         ? Paint.Solid(Rgba.Lerp(a.Color, b.Color, t)) : (t < 0.5 ? a : b).Clone();
 
-    /// <summary>Pathfinder na ≥ 2 vybraných cestách (odspodu nahoru); výsledek na místě spodní.
+    /// <summary>Pathfinder na ≥ 2 vybraných cestách, i vnořených ve skupinách (odspodu nahoru); výsledek na místě spodní.
     /// Odečtení má styl spodní, ostatní styl horní cesty.</summary>
     public bool ApplyBoolOp(BoolOp op)
     {
-        var ps = Sorted().OfType<PathNode>().ToList();
+        var all = Doc.AllNodes().ToList();
+        var ps = SelPaths().OrderBy(all.IndexOf).ToList();
         if (ps.Count < 2) return false;
         var r = PathOps.Apply(op, [.. ps.Select(p => p.Path)]);
         if (r.IsEmpty) return false;
@@ -542,11 +546,11 @@ public partial class Editor
 
     public void ClearGuides() => Do(() => { int n = Doc.Guides.Count; Doc.Guides.Clear(); return n; });
 
-    /// <summary>Vybrané uzly jako JSON (ve formátu .vec, v jediné vrstvě).</summary>
+    /// <summary>Vybrané uzly jako JSON (ve formátu .vec, v jediné vrstvě, v pořadí dokumentu).</summary>
     public string CopySelectedToJson()
     {
         var d = Document.New(1, 1);
-        d.Layers[0].Nodes.AddRange(SelectedNodes());
+        d.Layers[0].Nodes.AddRange(Sorted(locked: true));
         return DocIO.Serialize(d);
     }
 

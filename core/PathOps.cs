@@ -30,25 +30,27 @@ public static class PathOps
 
     public static Subpath Simplify(Subpath sp, double tolerance) => PathFitter.Fit(sp.Flatten(Tol), tolerance, sp.Closed, true);
 
-    /// <summary>Ostrý roh s rovnými rameny nahradí obloukem o poloměru radius (nejvýš do půlky kratšího ramene).</summary>
+    /// <summary>Ostrý roh s rovnými rameny nahradí obloukem o poloměru radius (nejvýš do půlky ramene;
+    /// rameno končící už zaobleným bodem celé).</summary>
     public static bool RoundCorner(Subpath sp, int index, double radius)
     {
         int n = sp.Anchors.Count, ip = (index + n - 1) % Math.Max(n, 1);
         if (n < 3 || radius <= 0 || !sp.Closed && (index == 0 || index == n - 1) || !sp.SegmentIsLine(ip) || !sp.SegmentIsLine(index))
             return false;
         var p = sp.Anchors[index].Pos;
-        Vec2 u = sp.Anchors[ip].Pos - p, v = sp.Anchors[(index + 1) % n].Pos - p;
+        Anchor a0 = sp.Anchors[ip], a1 = sp.Anchors[(index + 1) % n];
+        Vec2 u = a0.Pos - p, v = a1.Pos - p;
         double lu = u.Length, lv = v.Length, ang = Math.Acos(Math.Clamp(u.Normalized().Dot(v.Normalized()), -1, 1));
         if (lu < 1e-9 || lv < 1e-9 || ang > Math.PI - 1e-3) return false;
         u = u.Normalized(); v = v.Normalized();
-        double d = Math.Min(radius / Math.Tan(ang / 2), Math.Min(lu, lv) / 2);
+        double d = Math.Min(radius / Math.Tan(ang / 2), Math.Min(a0.HandleIn == default ? lu / 2 : lu, a1.HandleOut == default ? lv / 2 : lv));
         double k = 4.0 / 3 * Math.Tan((Math.PI - ang) / 4) * d * Math.Tan(ang / 2);
         sp.Anchors[index] = new Anchor(p + u * d) { HandleOut = -u * k };
         sp.Anchors.Insert(index + 1, new Anchor(p + v * d) { HandleIn = -v * k });
         return true;
     }
 
-    /// <summary>steps mezikroků mezi a a b (t = i/(steps+1)); podcesty se párují podle pořadí.</summary>
+    /// <summary>steps mezikroků mezi a a b (t = i/(steps+1)); podcesty se párují podle pořadí, uzavřené od odpovídajících začátků.</summary>
     public static List<VectorPath> Blend(VectorPath a, VectorPath b, int steps)
     {
         var fa = a.FlattenAll(Tol); var fb = b.FlattenAll(Tol);
@@ -56,7 +58,16 @@ public static class PathOps
         {
             int n = Math.Max(128, Math.Max(fa[k].Count, fb[k].Count));
             bool closed = a.Subpaths[k].Closed;
-            return (Resample(fa[k], closed, n), Resample(fb[k], closed, n), closed);
+            List<Vec2> ra = Resample(fa[k], closed, n), rb = Resample(fb[k], closed, n);
+            if (closed)
+            {
+                // Obrysy ve stejném směru oběhu; druhý začne v bodě nejbližším začátku prvního (oba vůči svým středům).
+                if (Clipper.Area(ToPathD(ra)) * Clipper.Area(ToPathD(rb)) < 0) rb.Reverse();
+                Vec2 ca = RectD.FromPoints(ra).Center, cb = RectD.FromPoints(rb).Center;
+                int s = Enumerable.Range(0, n).MinBy(j => (rb[j] - cb).DistanceTo(ra[0] - ca));
+                rb = [.. rb.Skip(s), .. rb.Take(s)];
+            }
+            return (ra, rb, closed);
         }).ToList();
         return Enumerable.Range(1, steps).Select(i => new VectorPath(pairs.Select(q => new Subpath
         {

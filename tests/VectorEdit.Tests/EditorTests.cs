@@ -10,6 +10,7 @@ public class EditorTests
     static PathNode Rect(double x, double y, double w, double h, Rgba fill) => Node(Shapes.Rectangle(new RectD(x, y, w, h), 0), fill);
     static PathNode Circle(double x, double y, double d, Rgba fill) => Node(Shapes.Ellipse(new RectD(x, y, d, d)), fill);
     static readonly Rgba Red = new(255, 0, 0), Blue = new(0, 0, 255);
+    static double Area(SceneNode n) => Math.Abs(((PathNode)n).Path.FlattenAll(0.1).Sum(l => l.Zip([.. l.Skip(1), l[0]], (a, b) => a.X * b.Y - b.X * a.Y).Sum())) / 2;
 
     static Editor With(params SceneNode[] nodes)
     {
@@ -91,6 +92,19 @@ public class EditorTests
         ed.AlignSelected(AlignMode.HCenter, toCanvas: true);
         ed.AlignSelected(AlignMode.VCenter, toCanvas: true);
         Assert.Equal(new Vec2(200, 150), a.GetBounds().Center);
+
+        // O krok výš/níž: vybrané u kraje ani jejich vybraný soused se nepřehodí.
+        PathNode[] x = [.. Enumerable.Range(0, 4).Select(i => Rect(i, 0, 5, 5, Red))];
+        ed = With(x);
+        void Step(ArrangeOp op, SceneNode[] sel, params SceneNode[] order)
+        {
+            ed.SelectMany(sel.Select(n => n.Id));
+            ed.ArrangeSelected(op);
+            Assert.Equal(order, ed.Doc.Layers[0].Nodes);
+        }
+        Step(ArrangeOp.Forward, [x[2], x[3]], x);
+        Step(ArrangeOp.Backward, [x[0], x[1]], x);
+        Step(ArrangeOp.Forward, [x[1], x[2]], x[0], x[3], x[1], x[2]);
     }
 
     [Fact]
@@ -105,6 +119,18 @@ public class EditorTests
         Assert.Equal(15, p.GetBounds().X, 6);
         Assert.Equal(new[] { p.Id }, ed2.SelectedIds);
         Assert.Equal(2, ed2.Doc.AllNodes().Select(x => x.Id).Distinct().Count());
+
+        // Kopie v pořadí dokumentu, ne výběru; člen vybrané skupiny jen jednou, ve skupině.
+        PathNode a = Rect(0, 0, 10, 10, Red), b = Rect(0, 0, 10, 10, Blue);
+        ed = With(a, b);
+        ed.SelectMany([b.Id, a.Id]);
+        ed.PasteFromJson(ed.CopySelectedToJson(), 0, 0);
+        Assert.Equal([Red, Blue, Red, Blue], ed.Doc.Layers[0].Nodes.Select(n => ((PathNode)n).Style.Fill.Color));
+        ed.SelectMany([a.Id, b.Id]);
+        ed.GroupSelected();
+        ed.Select(a.Id, true);
+        ed.PasteFromJson(ed.CopySelectedToJson(), 0, 0);
+        Assert.Equal(8, ed.Doc.AllNodes().Count());
     }
 
     [Fact]
@@ -151,6 +177,13 @@ public class EditorTests
         Assert.Null(ed.Doc.HitTestTop(new Vec2(60, 60), 0));
         Assert.Equal(green, ((PathNode)ed.Doc.HitTestTop(new Vec2(20, 20), 0)!).Style.Fill.Color);
         Assert.False(ed.ApplyBoolOp(BoolOp.Union));
+
+        // Vybraná skupina dvou cest: sjednotí se cesty v ní.
+        ed = With(Rect(100, 100, 200, 100, Red), Rect(200, 150, 200, 100, Blue));
+        ed.GroupSelected();
+        Assert.True(ed.ApplyBoolOp(BoolOp.Union));
+        var g = Assert.IsType<GroupNode>(Assert.Single(ed.Doc.Layers[0].Nodes));
+        Assert.Equal(35000, Area(Assert.Single(g.Children)), 0);
     }
 
     [Fact]
@@ -185,6 +218,12 @@ public class EditorTests
         var mid = (PathNode)Assert.IsType<GroupNode>(nodes[1]).Children[1];
         Assert.Equal(new Rgba(128, 0, 128), mid.Style.Fill.Color);
         Assert.Equal(200, mid.GetBounds().Center.X, 0);
+
+        // Obdélník a kruh: mezikroky se nekroutí, plocha klesá mezi 10000 a 7854.
+        ed = With(Rect(100, 100, 100, 100, Red), Circle(400, 100, 100, Blue));
+        Assert.True(ed.BlendSelected(3));
+        var areas = ((GroupNode)ed.Doc.Layers[0].Nodes[1]).Children.Select(Area).ToList();
+        Assert.True(areas[0] < 10000 && areas[0] > areas[1] && areas[1] > areas[2] && areas[2] > 7854, string.Join(" ", areas));
     }
 
     [Fact]
@@ -222,6 +261,14 @@ public class EditorTests
         Assert.Equal(4, ed.RoundSelectedCorners(10));
         ed.AnchorSelection.Add((rect.Id, 0, 0));
         Assert.Equal(0, ed.RoundSelectedCorners(10));
+        // Velký poloměr: každý roh stejně jako Shapes.Rectangle, poloměr půlky strany dá kruh.
+        var sq = Rect(0, 0, 100, 100, Red);
+        ed = With(sq);
+        Assert.Equal(4, ed.RoundSelectedCorners(40));
+        Assert.Equal(Area(Node(Shapes.Rectangle(new RectD(0, 0, 100, 100), 40), Red)), Area(sq), 3);
+        ed = With(sq = Rect(0, 0, 100, 100, Red));
+        ed.RoundSelectedCorners(50);
+        Assert.Equal(Area(Circle(0, 0, 100, Red)), Area(sq), 1);
 
         var pts = Enumerable.Range(0, 51).Select(i => new Vec2(100 + 50 * Math.Cos(i * Math.PI / 50), 100 + 50 * Math.Sin(i * Math.PI / 50)));
         var arc = Node(new VectorPath(new Subpath { Anchors = [.. pts.Select(p => new Anchor(p))] }), Red);
