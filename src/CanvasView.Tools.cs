@@ -34,8 +34,9 @@ public sealed partial class CanvasView
     private double Tol => 4 / _zoom;
     private static bool Mod(ModifierKeys k) => Keyboard.Modifiers.HasFlag(k);
     private SceneNode? HitTop(Vec2 p) => _ed.Doc.HitTestTop(p, Tol);
-    // Nejhlubší zasažený objekt (i uvnitř skupiny).
-    private SceneNode? HitLeaf(Vec2 p) => HitTop(p)?.SelfAndDescendants().LastOrDefault(n => n is not GroupNode && n.Visible && n.HitTest(p, Tol));
+    // Nejhlubší zasažený objekt (i uvnitř skupiny); ořezovou masku jen s mask (přímý výběr).
+    private SceneNode? HitLeaf(Vec2 p, bool mask = false) => HitTop(p) is { } t ? t.SelfAndDescendants().LastOrDefault(n => n is not GroupNode && n.Visible
+        && n.HitTest(p, Tol) && (mask || !t.SelfAndDescendants().Any(g => g is GroupNode x && x.ClipMask == n))) : null;
 
     private void ToolDown(Tool t, Vec2 p)
     {
@@ -369,7 +370,7 @@ public sealed partial class CanvasView
             _p0 = n.Path.Subpaths[k].Anchors[i].Pos;
             Begin(Drag.Anchors, sel.Select(a => _ed.Doc.FindById(a.NodeId)).OfType<PathNode>().Where(x => !x.Locked).Distinct());
         }
-        else if (HitLeaf(p) is { } leaf)
+        else if (HitLeaf(p, mask: true) is { } leaf)
         {
             // Kotvy nevybrané cesty hledá HitAnchor až po jejím výběru: klik na kotvu ji vybere, ne ohne segment.
             if (!_ed.IsSelected(leaf.Id)) { _ed.Select(leaf.Id, _shift); if (HitAnchor(_downS) != null) { DirectDown(p); return; } }

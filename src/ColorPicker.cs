@@ -87,10 +87,10 @@ public sealed class ColorPicker : Grid
         lab.SetResourceReference(TextBlock.ForegroundProperty, "TextDimB");
         DockPanel.SetDock(lab, Dock.Left);
         _hex = new TextBox();
-        // Enter and LostFocus both apply the text. Leaving the field after pressing Enter applies
-        // it a second time and raises ColorChanged again.
+        // Enter applies the text; LostFocus only when the text was edited, so leaving an unedited
+        // field (or leaving it after Enter) raises nothing.
         _hex.KeyDown += (_, e) => { if (e.Key == Key.Enter) ApplyHex(); };
-        _hex.LostFocus += (_, _) => ApplyHex();
+        _hex.LostFocus += (_, _) => { if (_hex.Text != Color.ToHex()) ApplyHex(); };
         hexRow.Children.Add(lab);
         hexRow.Children.Add(_hex);
         Grid.SetRow(hexRow, 2); Grid.SetColumn(hexRow, 0); Grid.SetColumnSpan(hexRow, 2);

@@ -226,7 +226,8 @@ public partial class MainWindow
                 CornerRadius = new CornerRadius(4), ToolTip = "Dvojklik = přejmenovat vrstvu"
             };
             if (l == layer) head.SetResourceReference(Border.BackgroundProperty, "Bg3");
-            head.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) StartLayerRename(l, name); };
+            // Dvojklik označí za vyřízený, jinak by ScrollViewer panelu vzal fokus novému poli.
+            head.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) { StartLayerRename(l, name); e.Handled = true; } };
             LayersPanel.Children.Add(head);
             foreach (var n in Enumerable.Reverse(l.Nodes)) AddNodeRows(ed, n, 8);
         }

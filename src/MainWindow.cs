@@ -149,7 +149,8 @@ public partial class MainWindow
             UpdateStatusBar();
         };
         editor.Changed += () => { UpdateWindowTitle(); UpdateStatusBar(); RefreshLayersPanel(); RefreshPanels(); };
-        editor.SelectionChanged += () => { UpdateWindowTitle(); SelectCanvasLayer(editor.ActiveLayer); RefreshPanels(); };
+        // Jiný výběr: náhled písma už nesmí vrátit krok, který udělal pro předchozí výběr.
+        editor.SelectionChanged += () => { _fontAfter = null; UpdateWindowTitle(); SelectCanvasLayer(editor.ActiveLayer); RefreshPanels(); };
         UpdateWindowTitle();
 
         RefreshPanels();
