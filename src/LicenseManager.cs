@@ -22,8 +22,8 @@ public static class LicenseManager
         AppSettings.Save();
     }
 
-    /// <summary>Zbývající dny zkušební doby (0 až 14).</summary>
-    public static int TrialDaysLeft => S.TrialStartUtc is not { } t ? TrialDays
+    /// <summary>Zbývající dny zkušební doby (0 až 14); začátek víc než den v budoucnosti (posunuté hodiny) = konec zkušební doby.</summary>
+    public static int TrialDaysLeft => S.TrialStartUtc is not { } t ? TrialDays : t > DateTime.UtcNow.AddDays(1) ? 0
         : Math.Clamp(TrialDays - (int)(DateTime.UtcNow - t).TotalDays, 0, TrialDays);
 
     public static bool IsLicensed => S.LicenseValid && !string.IsNullOrEmpty(S.LicenseKey);
@@ -46,10 +46,10 @@ public static class LicenseManager
         catch (Exception ex) { return "Licenční server není dostupný: " + ex.Message; }
     }
 
-    /// <summary>Po 7 dnech ověří uloženou licenci znovu: odmítnutí ji zruší, výpadek spojení nic nemění.</summary>
+    /// <summary>Po 7 dnech (nebo s poslední kontrolou v budoucnosti) ověří uloženou licenci znovu: odmítnutí ji zruší, výpadek spojení nic nemění.</summary>
     public static async Task VerifyOnlineIfDueAsync()
     {
-        if (!IsLicensed || S.LastVerifiedAt > DateTime.UtcNow.AddDays(-7)) return;
+        if (!IsLicensed || S.LastVerifiedAt > DateTime.UtcNow.AddDays(-7) && S.LastVerifiedAt <= DateTime.UtcNow) return;
         try
         {
             var ok = (await AskAsync("verify", S.LicenseEmail ?? "", S.LicenseKey!)).Valid;
