@@ -197,6 +197,7 @@ public sealed class ColorPicker : Grid
         protected override void OnMouseMove(MouseEventArgs e) { if (_dragging) Update(e.GetPosition(this)); }
         protected override void OnMouseUp(MouseButtonEventArgs e)
         { if (_dragging) { _dragging = false; ReleaseMouseCapture(); _owner.EndDrag(); } }
+        protected override void OnLostMouseCapture(MouseEventArgs e) { if (_dragging) { _dragging = false; _owner.EndDrag(); } }
         /// <summary>
         /// Math.Max(1, …) avoids dividing by zero before layout. Y is inverted so that the top edge
         /// is v = 1.
@@ -230,6 +231,7 @@ public sealed class ColorPicker : Grid
         protected override void OnMouseMove(MouseEventArgs e) { if (_dragging) Update(e.GetPosition(this)); }
         protected override void OnMouseUp(MouseButtonEventArgs e)
         { if (_dragging) { _dragging = false; ReleaseMouseCapture(); _owner.EndDrag(); } }
+        protected override void OnLostMouseCapture(MouseEventArgs e) { if (_dragging) { _dragging = false; _owner.EndDrag(); } }
         private void Update(System.Windows.Point p) => _owner.SetHue(Math.Clamp(p.Y / Math.Max(1, ActualHeight), 0, 1) * 360);
     }
 
@@ -262,6 +264,7 @@ public sealed class ColorPicker : Grid
         protected override void OnMouseMove(MouseEventArgs e) { if (_dragging) Update(e.GetPosition(this)); }
         protected override void OnMouseUp(MouseButtonEventArgs e)
         { if (_dragging) { _dragging = false; ReleaseMouseCapture(); _owner.EndDrag(); } }
+        protected override void OnLostMouseCapture(MouseEventArgs e) { if (_dragging) { _dragging = false; _owner.EndDrag(); } }
         private void Update(System.Windows.Point p) => _owner.SetAlpha(Math.Clamp(p.X / Math.Max(1, ActualWidth), 0, 1));
     }
 }

@@ -73,7 +73,7 @@ public partial class MainWindow
         // is used as its accessible name.
         string name = string.IsNullOrEmpty(node.Name) ? Editor.DefaultName(node) : node.Name;
         // Hidden objects stay in the list but their names are drawn at half opacity.
-        var nameBlock = new Label { Content = name, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(0), Opacity = node.Visible ? 1 : 0.5 };
+        var nameBlock = new Label { Content = name.Replace("_", "__"), VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(0), Opacity = node.Visible ? 1 : 0.5 };
         AutomationProperties.SetName(nameBlock, name);
         DockPanel.SetDock(eye, Dock.Left); DockPanel.SetDock(lockBtn, Dock.Left); DockPanel.SetDock(previewCell, Dock.Left);
         dp.Children.Add(eye); dp.Children.Add(lockBtn); dp.Children.Add(previewCell); dp.Children.Add(nameBlock);

@@ -219,7 +219,7 @@ public partial class MainWindow
         if (ed == null) return;
         foreach (var l in Enumerable.Reverse(ed.Doc.Layers))
         {
-            var name = new Label { Content = l.Name, Padding = new Thickness(0), FontWeight = FontWeights.SemiBold };
+            var name = new Label { Content = l.Name.Replace("_", "__"), Padding = new Thickness(0), FontWeight = FontWeights.SemiBold };
             var head = new Border
             {
                 Child = new DockPanel { Children = { name } }, Padding = new Thickness(4, 3, 4, 3), Margin = new Thickness(0, 4, 0, 2),

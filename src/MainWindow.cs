@@ -102,6 +102,7 @@ public partial class MainWindow
         // still deleted below.
         var chosen = ok == true ? new System.Collections.Generic.HashSet<int>(dlg.SelectedIndices)
                                 : new System.Collections.Generic.HashSet<int>();
+        int recovered = 0;
         for (int i = 0; i < orphans.Count; i++)
         {
             var (docPath, originalPath, title) = orphans[i];
@@ -116,17 +117,22 @@ public partial class MainWindow
                     // AddDocument has just selected its tab.
                     CurrentEditor?.MarkDirty();   // obnovený dokument se musí uložit
                     UpdateWindowTitle();          // titulek musí ukazovat na *
+                    recovered++;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // Snímek, který nejde načíst, se nemaže, aby o dokument nikdo nepřišel bez varování.
+                    MessageBox.Show(this, $"Dokument „{names[i]}“ nelze obnovit: {ex.Message}\nSnímek zůstává v {docPath}.",
+                        "VectorEdit", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    continue;
+                }
             }
-            // Each orphan's files are deleted whether or not it was chosen or loaded; a load that
-            // throws is swallowed and that document is gone.
+            // Files of orphans not chosen or loaded are deleted; a failed load keeps its files.
             try { File.Delete(docPath); File.Delete(Path.ChangeExtension(docPath, null) + ".meta.json"); }
             catch { }
         }
-        // The count is of chosen entries, so it includes any whose load failed.
-        if (ok == true && chosen.Count > 0)
-            StatusHint.Text = $"Obnoveno dokumentů: {chosen.Count}.";
+        if (recovered > 0)
+            StatusHint.Text = $"Obnoveno dokumentů: {recovered}.";
     }
 
     private void AddDocument(Document doc, string? filePath)
@@ -457,7 +463,7 @@ public partial class MainWindow
         // do not trigger a preview.
         bool active = false;
         bool changed = false;
-        // SelectionChanged previews only after a key press or wheel turn inside the open list has
+        // SelectionChanged previews only after a key press, click or wheel turn inside the open list has
         // set active.
         fontCombo.SelectionChanged += (_, _) => { if (active) PreviewFont(fontCombo.SelectedItem as string); };
         fontCombo.PreviewMouseWheel += (_, e) =>
@@ -465,14 +471,12 @@ public partial class MainWindow
             if (fontCombo.IsDropDownOpen)
             {
                 active = true;
-                // Only the wheel sets changed; arrow browsing alone leaves it false, so closing
-                // after arrows does not store the font as the tool's font.
                 changed = true;
                 PreviewFont(fontCombo.SelectedItem as string);
             }
         };
-        fontCombo.PreviewKeyDown += (_, e) => { if (fontCombo.IsDropDownOpen) active = true; };
-        // Klik do otevřeného seznamu vybírá jako kolečko: náhled na textu a při zavření písmo nástroje.
+        // Šipky, klik i kolečko v otevřeném seznamu: náhled na textu a při zavření písmo nástroje.
+        fontCombo.PreviewKeyDown += (_, e) => { if (fontCombo.IsDropDownOpen) active = changed = true; };
         fontCombo.PreviewMouseLeftButtonDown += (_, _) => { if (fontCombo.IsDropDownOpen) active = changed = true; };
         fontCombo.DropDownClosed += (_, _) =>
         {

@@ -164,13 +164,14 @@ $ErrorActionPreference='SilentlyContinue'
 try {{ (Get-Process -Id {pid}).WaitForExit(20000) }} catch {{}}
 Start-Sleep -Milliseconds 800
 for ($i=0; $i -lt 10; $i++) {{
-  try {{ Copy-Item -LiteralPath '{source}' -Destination '{target}' -Force; break }}
+  try {{ Copy-Item -LiteralPath '{source}' -Destination '{target}' -Force -ErrorAction Stop; break }}
   catch {{ Start-Sleep -Milliseconds 700 }}
 }}
 Start-Process -FilePath '{target}'
 Remove-Item -LiteralPath '{source}' -Force
 ";
         var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
+        AppSettings.Save();
         Process.Start(new ProcessStartInfo
         {
             FileName = "powershell.exe",
