@@ -159,7 +159,7 @@ public partial class Editor(Document doc)
 
     // Platné vybrané kotvy odemčených cest.
     List<(PathNode P, int S, int A)> SelAnchors() => [.. AnchorSelection.Distinct().Where(Valid)
-        .Select(a => ((PathNode)Doc.FindById(a.NodeId)!, a.Subpath, a.Anchor)).Where(a => !a.Item1.Locked)];
+        .Select(a => (P: (PathNode)Doc.FindById(a.NodeId)!, a.Subpath, a.Anchor)).Where(a => !a.P.Locked)];
 
     (List<SceneNode> C, int I) Slot(SceneNode n) => Doc.FindParentCollection(n)!.Value;
 

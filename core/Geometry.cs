@@ -148,7 +148,7 @@ public class VectorPath
     /// <summary>Nejbližší bod křivky: hrubé vzorkování každého úseku a pak půlení kroku kolem nejlepšího t.</summary>
     public (int Subpath, int Segment, double T, Vec2 Point, double Distance)? ClosestPoint(Vec2 p)
     {
-        (int, int, double, Vec2, double)? best = null;
+        (int Subpath, int Segment, double T, Vec2 Point, double Distance)? best = null;
         for (int s = 0; s < Subpaths.Count; s++)
             for (int i = 0; i < Subpaths[s].SegmentCount; i++)
             {
@@ -159,7 +159,7 @@ public class VectorPath
                 for (int r = 0; r < 24; r++, step /= 2)
                     foreach (var t in new[] { Math.Max(0, bt - step / 2), Math.Min(1, bt + step / 2) })
                         if (D(t) < bd) (bd, bt) = (D(t), t);
-                if (best is null || bd < best.Value.Item5) best = (s, i, bt, Subpath.Bezier(p0, c1, c2, p1, bt), bd);
+                if (best is null || bd < best.Value.Distance) best = (s, i, bt, Subpath.Bezier(p0, c1, c2, p1, bt), bd);
             }
         return best;
     }

@@ -72,7 +72,7 @@ public static class PathOps
         return Enumerable.Range(1, steps).Select(i => new VectorPath(pairs.Select(q => new Subpath
         {
             Closed = q.closed,
-            Anchors = q.Item1.Zip(q.Item2, (x, y) => new Anchor(Vec2.Lerp(x, y, i / (steps + 1.0)))).ToList(),
+            Anchors = q.ra.Zip(q.rb, (x, y) => new Anchor(Vec2.Lerp(x, y, i / (steps + 1.0)))).ToList(),
         }))).ToList();
     }
 

@@ -12,15 +12,15 @@ namespace VectorEdit.App;
 public sealed partial class CanvasView
 {
     private enum Drag { None, Move, Marquee, Scale, Rotate, Anchors, Handle, Bend, Pencil, Shape, Gradient, Board, BoardSize, Build }
-    private Drag _g;
+    private Drag _drag;
     private bool _moved, _shift, _alt;       // myš ujela přes 3 px; modifikátory při stisku
     private Vec2 _p0, _cur;                  // bod stisku (u kotvy její poloha) a aktuální bod
     private RectD _box0;                     // výběr / plátno při stisku
-    private int _hi;                         // tažený úchyt
+    private int _handle;                     // tažený úchyt
     private (int Id, int S, int I, double T) _seg; // přímý výběr: uzel, podcesta, kotva, táhlo (1 vstupní, 2 výstupní) nebo t segmentu
     private List<SceneNode> _orig = [];      // kopie měněných uzlů z počátku tažení
     private Action<SceneNode>? _live;        // úprava uzlu podle aktuální polohy myši
-    private Mat3 _m = Mat3.Identity;
+    private Mat3 _transform = Mat3.Identity;
     private List<Vec2> _pts = [];
     private List<RectD> _others = [];        // ohraničení ostatních objektů pro chytrá vodítka
     private readonly List<(bool V, double At)> _smart = [];
@@ -40,7 +40,7 @@ public sealed partial class CanvasView
 
     private void ToolDown(Tool t, Vec2 p)
     {
-        (_g, _moved, _p0, _cur, _orig, _shift, _alt) = (Drag.None, false, p, p, [], Mod(ModifierKeys.Shift), Mod(ModifierKeys.Alt));
+        (_drag, _moved, _p0, _cur, _orig, _shift, _alt) = (Drag.None, false, p, p, [], Mod(ModifierKeys.Shift), Mod(ModifierKeys.Alt));
         _smart.Clear();
         switch (t)
         {
@@ -48,19 +48,19 @@ public sealed partial class CanvasView
             case Tool.Zoom: ZoomBy(_alt ? 0.5 : 2, _downS); break;
             case Tool.Select: SelectDown(p); break;
             case Tool.DirectSelect: DirectDown(p); break;
-            case Tool.Pencil: _pts = [p]; _g = Drag.Pencil; break;
+            case Tool.Pencil: _pts = [p]; _drag = Drag.Pencil; break;
             case Tool.Scissors: Cut(p); break;
-            case Tool.Rectangle or Tool.Ellipse or Tool.Polygon or Tool.Star or Tool.Line: _p0 = _cur = Snap(p); _g = Drag.Shape; break;
+            case Tool.Rectangle or Tool.Ellipse or Tool.Polygon or Tool.Star or Tool.Line: _p0 = _cur = Snap(p); _drag = Drag.Shape; break;
             case Tool.Text: EditText(HitLeaf(p) as TextNode, p); break;
             case Tool.Eyedropper: Pick(p); break;
             case Tool.Gradient:
                 if (!_ed.HasSelection && HitTop(p) is { } n) _ed.Select(n.Id);
-                if (_ed.HasSelection) _g = Drag.Gradient; else Status?.Invoke("Přechod: táhněte přes vybraný objekt.");
+                if (_ed.HasSelection) _drag = Drag.Gradient; else Status?.Invoke("Přechod: táhněte přes vybraný objekt.");
                 break;
             case Tool.Artboard: BoardDown(p); break;
             case Tool.ShapeBuilder:
                 if (Cells() == null) Status?.Invoke("Tvarovač: vyberte alespoň dva překrývající se tvary (V).");
-                else { _g = Drag.Build; Collect(p); InvalidateVisual(); }
+                else { _drag = Drag.Build; Collect(p); InvalidateVisual(); }
                 break;
         }
     }
@@ -70,10 +70,10 @@ public sealed partial class CanvasView
         var s = e.GetPosition(this);
         if (e.LeftButton != MouseButtonState.Pressed) { Hover(t, p, s); return; }
         if (t == Tool.Hand) { PanBy(s - _lastS); return; }
-        if (_g == Drag.None || !_moved && (s - _downS).Length <= 3) return;
+        if (_drag == Drag.None || !_moved && (s - _downS).Length <= 3) return;
         _moved = true;
-        _cur = _g is Drag.Shape or Drag.Board ? Snap(p) : p;
-        switch (_g)
+        _cur = _drag is Drag.Shape or Drag.Board ? Snap(p) : p;
+        switch (_drag)
         {
             case Drag.Move: MoveLive(p); break;
             case Drag.Scale: Transform(ScaleM(p)); break;
@@ -103,7 +103,7 @@ public sealed partial class CanvasView
                 });
                 break;
             case Drag.Pencil: if ((DocToScreen(_pts[^1]) - s).Length > 1.5) _pts.Add(p); break;
-            case Drag.BoardSize: _ed.Doc.ActiveBoard.Rect = Resized(_box0, _hi, Snap(p)); break;
+            case Drag.BoardSize: _ed.Doc.ActiveBoard.Rect = Resized(_box0, _handle, Snap(p)); break;
             case Drag.Build: Collect(p); break;
         }
         InvalidateVisual();
@@ -135,8 +135,8 @@ public sealed partial class CanvasView
     /// <summary>Konec tažení (puštění tlačítka nebo ztráta zachycení myši).</summary>
     private void Finish()
     {
-        var (g, moved) = (_g, _moved);
-        _g = Drag.None;
+        var (g, moved) = (_drag, _moved);
+        _drag = Drag.None;
         _smart.Clear();
         if (g == Drag.Build && _chosen.Count > 0 && _cells != null) _ed.ApplyShapeBuilder(_srcs, _cells, [.. _chosen], _alt);
         _chosen.Clear();
@@ -146,7 +146,7 @@ public sealed partial class CanvasView
             {
                 case Drag.Move or Drag.Scale or Drag.Rotate:
                     Restore();
-                    _ed.TransformSelected(_m, g == Drag.Move ? "Posun" : g == Drag.Scale ? "Změna velikosti" : "Otočení");
+                    _ed.TransformSelected(_transform, g == Drag.Move ? "Posun" : g == Drag.Scale ? "Změna velikosti" : "Otočení");
                     break;
                 case Drag.Anchors or Drag.Handle or Drag.Bend:
                     Restore();
@@ -187,10 +187,10 @@ public sealed partial class CanvasView
     /// <summary>Esc během tažení: vrátí živé změny a tažení zruší.</summary>
     private bool ToolEscape()
     {
-        if (_g == Drag.None) return false;
-        if (_g == Drag.BoardSize) _ed.Doc.ActiveBoard.Rect = _box0;
+        if (_drag == Drag.None) return false;
+        if (_drag == Drag.BoardSize) _ed.Doc.ActiveBoard.Rect = _box0;
         Restore();
-        (_g, _orig) = (Drag.None, []);
+        (_drag, _orig) = (Drag.None, []);
         _chosen.Clear();
         _smart.Clear();
         Redraw();
@@ -225,7 +225,7 @@ public sealed partial class CanvasView
 
     // --- Živý náhled ----------------------------------------------------------
 
-    private void Begin(Drag g, IEnumerable<SceneNode> nodes) { _g = g; _orig = [.. nodes.Select(n => n.Clone())]; }
+    private void Begin(Drag g, IEnumerable<SceneNode> nodes) { _drag = g; _orig = [.. nodes.Select(n => n.Clone())]; }
 
     // Úpravu provede na nových kopiích původních uzlů a ty dá do dokumentu místo živých.
     private void Preview(Action<SceneNode> f)
@@ -237,7 +237,7 @@ public sealed partial class CanvasView
 
     private void PreviewPath(Action<PathNode> f) => Preview(n => { var pn = (PathNode)n; f(pn); pn.Shape = new(); });
 
-    private void Transform(Mat3 m) { _m = m; Preview(n => n.Transform(m)); }
+    private void Transform(Mat3 m) { _transform = m; Preview(n => n.Transform(m)); }
 
     private void Put(SceneNode n)
     {
@@ -262,11 +262,11 @@ public sealed partial class CanvasView
         {
             _box0 = _ed.SelectionBounds();
             var targets = _ed.SelectedNodes().Where(n => !n.Locked);
-            if ((_hi = HitHandle(_box0, _downS)) >= 0) { Begin(Drag.Scale, targets); return; }
+            if ((_handle = HitHandle(_box0, _downS)) >= 0) { Begin(Drag.Scale, targets); return; }
             if (InRotateZone(_box0, _downS)) { Begin(Drag.Rotate, targets); return; }
         }
         var hit = HitTop(p);
-        if (hit == null) { if (!_shift) _ed.DeselectAll(); _g = Drag.Marquee; }
+        if (hit == null) { if (!_shift) _ed.DeselectAll(); _drag = Drag.Marquee; }
         else if (_shift && _ed.IsSelected(hit.Id)) _ed.Deselect(hit.Id);
         else
         {
@@ -310,10 +310,10 @@ public sealed partial class CanvasView
     // Změna velikosti k protějšímu úchytu; Shift zachová poměr stran.
     private Mat3 ScaleM(Vec2 p)
     {
-        Vec2 f = HandlePos(_box0, (_hi + 4) % 8), h = HandlePos(_box0, _hi), q = Snap(p);
+        Vec2 f = HandlePos(_box0, (_handle + 4) % 8), h = HandlePos(_box0, _handle), q = Snap(p);
         static double R(double a, double b) => Math.Abs(b) < 1e-9 ? 1 : a / b;
         double sx = R(q.X - f.X, h.X - f.X), sy = R(q.Y - f.Y, h.Y - f.Y);
-        if (Mod(ModifierKeys.Shift)) (sx, sy) = _hi % 4 == 1 ? (sy, sy) : _hi % 4 == 3 ? (sx, sx) : Math.Abs(sx) > Math.Abs(sy) ? (sx, sx) : (sy, sy);
+        if (Mod(ModifierKeys.Shift)) (sx, sy) = _handle % 4 == 1 ? (sy, sy) : _handle % 4 == 3 ? (sx, sx) : Math.Abs(sx) > Math.Abs(sy) ? (sx, sx) : (sy, sy);
         static double Nz(double v) => Math.Abs(v) < 0.01 ? 0.01 : v;
         return Mat3.ScaleAt(Nz(sx), Nz(sy), f);
     }
@@ -385,7 +385,7 @@ public sealed partial class CanvasView
         else
         {
             if (!_shift) _ed.DeselectAll();
-            _g = Drag.Marquee;
+            _drag = Drag.Marquee;
         }
     }
 
@@ -536,9 +536,9 @@ public sealed partial class CanvasView
     {
         var d = _ed.Doc;
         _box0 = d.ActiveBoard.Rect;
-        if ((_hi = BoardHit(_box0, _downS)) >= 0) { _g = Drag.BoardSize; return; }
+        if ((_handle = BoardHit(_box0, _downS)) >= 0) { _drag = Drag.BoardSize; return; }
         int i = d.Artboards.FindLastIndex(b => b.Rect.Contains(p));
-        if (i < 0) { _p0 = _cur = Snap(p); _g = Drag.Board; }
+        if (i < 0) { _p0 = _cur = Snap(p); _drag = Drag.Board; }
         else if (d.Artboards[i] != d.ActiveBoard) _ed.Commit("Aktivovat plátno", () => d.ActiveBoardIndex = i);
     }
 
@@ -578,11 +578,11 @@ public sealed partial class CanvasView
         var pen = Frozen(new Pen(_acc, 1 / _zoom));
         if (t == Tool.ShapeBuilder)
         {
-            var fill = Frozen(new SolidColorBrush(_g == Drag.Build && _alt ? Color.FromArgb(90, 230, 40, 40) : Color.FromArgb(90, 40, 140, 255)));
+            var fill = Frozen(new SolidColorBrush(_drag == Drag.Build && _alt ? Color.FromArgb(90, 230, 40, 40) : Color.FromArgb(90, 40, 140, 255)));
             foreach (var c in _chosen.Append(_hoverCell).OfType<BuilderCell>()) dc.DrawGeometry(fill, pen, WpfInterop.ToGeometry(c.Region));
         }
         if (_moved)
-            switch (_g)
+            switch (_drag)
             {
                 case Drag.Marquee or Drag.Board:
                     dc.DrawRectangle(null, Frozen(new Pen(_acc, 1 / _zoom) { DashStyle = DashStyles.Dash }), RectD.FromPoints([_p0, _cur]).ToRect());

@@ -231,7 +231,7 @@ public sealed partial class CanvasView : FrameworkElement
         if (_panning) { _panning = false; UpdateCursor(); }
         if (_guideH != null) { _guideH = null; InvalidateVisual(); }
         _penDrag = false;
-        if (_g != Drag.None) Finish();
+        if (_drag != Drag.None) Finish();
     }
 
     protected override void OnMouseWheel(MouseWheelEventArgs e)

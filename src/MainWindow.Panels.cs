@@ -207,12 +207,12 @@ public partial class MainWindow
 
     private void RebuildLayers()
     {
-        if (CurrentEditor is { } ed) SelectCanvasLayer(ed.ActiveLayer);
+        if (CurrentEditor is { } ed) BuildLayersPanel(ed.ActiveLayer);
         else LayersPanel.Children.Clear();
     }
 
     /// <summary>Vrstvy (horní nahoře) s řádky objektů; zvýrazní vrstvu layer, dvojklik na název ji přejmenuje.</summary>
-    private void SelectCanvasLayer(Layer layer)
+    private void BuildLayersPanel(Layer layer)
     {
         LayersPanel.Children.Clear();
         var ed = CurrentEditor;

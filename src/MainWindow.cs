@@ -156,7 +156,7 @@ public partial class MainWindow
         };
         editor.Changed += () => { UpdateWindowTitle(); UpdateStatusBar(); RefreshLayersPanel(); RefreshPanels(); };
         // Jiný výběr: náhled písma už nesmí vrátit krok, který udělal pro předchozí výběr.
-        editor.SelectionChanged += () => { _fontAfter = null; UpdateWindowTitle(); SelectCanvasLayer(editor.ActiveLayer); RefreshPanels(); };
+        editor.SelectionChanged += () => { _fontAfter = null; UpdateWindowTitle(); BuildLayersPanel(editor.ActiveLayer); RefreshPanels(); };
         UpdateWindowTitle();
 
         RefreshPanels();
@@ -175,8 +175,8 @@ public partial class MainWindow
         var t = ToolState.Shared;
         // First throws if ActiveTool has no entry in ToolDefs; every Tool value needs a definition
         // there.
-        var def = ToolDefs.First(d => d.Item1 == t.ActiveTool);
-        var title = new TextBlock { Text = def.Item3 + ":", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 12, 0) };
+        var def = ToolDefs.First(d => d.tool == t.ActiveTool);
+        var title = new TextBlock { Text = def.tip + ":", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 12, 0) };
         OptionsBar.Children.Add(title);
 
         switch (t.ActiveTool)
@@ -270,11 +270,11 @@ public partial class MainWindow
             case Tool.Artboard:
                 // The artboard fields read the editor at build time; they are refreshed only when
                 // the bar is rebuilt, not when the document or tab changes.
-                var editB = CurrentEditor;
+                var editor = CurrentEditor;
                 var nameBox = new TextBox
                 {
                     Width = 110, Height = 24,
-                    Text = editB?.Doc.ActiveBoard.Name ?? "",
+                    Text = editor?.Doc.ActiveBoard.Name ?? "",
                     Margin = new Thickness(0, 0, 8, 0)
                 };
                 nameBox.LostFocus += (_, _) =>
@@ -290,15 +290,15 @@ public partial class MainWindow
                 OptionsBar.Children.Add(nameBox);
                 // Both sizes are limited to 8–20000 here, and ResizeArtboardTo enforces the
                 // minimum of 8 again.
-                AddOptionNumber("Š", editB?.Doc.Width ?? 0, 8, 20000, v => ResizeArtboardTo(v, null));
-                AddOptionNumber("V", editB?.Doc.Height ?? 0, 8, 20000, v => ResizeArtboardTo(null, v));
+                AddOptionNumber("Š", editor?.Doc.Width ?? 0, 8, 20000, v => ResizeArtboardTo(v, null));
+                AddOptionNumber("V", editor?.Doc.Height ?? 0, 8, 20000, v => ResizeArtboardTo(null, v));
                 OptionsBar.Children.Add(MakePanelIconButton(
                     "M3 3 H8 V8 H3 Z M16 3 H21 V8 H16 Z M3 16 H8 V21 H3 Z M16 16 H21 V21 H16 Z M8 4.9 H16 V6.1 H8 Z M8 17.9 H16 V19.1 H8 Z M4.9 8 H6.1 V16 H4.9 Z M17.9 8 H19.1 V16 H17.9 Z",
                     "Přizpůsobit plátno obsahu (výběru, jinak všemu)", FitArtboardToContent));
                 OptionsBar.Children.Add(MakePanelIconButton(
                     "M9 3 H15 L16 5 H20 V7 H4 V5 H8 Z M5.5 8.5 H18.5 L17.6 20.2 C17.5 21.2 16.7 22 15.7 22 H8.3 C7.3 22 6.5 21.2 6.4 20.2 Z M9.2 10.5 L9.6 19.8 H11 L10.8 10.5 Z M13.2 10.5 L13 19.8 H14.4 L14.8 10.5 Z",
                     "Smazat aktivní plátno (objekty zůstanou)", DeleteArtboard));
-                AddOptionHint($"pláten: {editB?.Doc.Artboards.Count ?? 1} · klik do plátna = aktivace · tažení v prázdnu = nové plátno · úchyty/hrany = velikost");
+                AddOptionHint($"pláten: {editor?.Doc.Artboards.Count ?? 1} · klik do plátna = aktivace · tažení v prázdnu = nové plátno · úchyty/hrany = velikost");
                 break;
         }
     }

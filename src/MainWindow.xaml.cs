@@ -174,7 +174,7 @@ public partial class MainWindow : Window
                 foreach (var d in path.SelfAndDescendants()) d.Id = ed.Doc.TakeId();
                 // The path replaces the text at the same index in its parent collection, so the
                 // stacking order and parent are kept.
-                slot.Value.Item1[slot.Value.Item2] = path;
+                slot.Value.Collection[slot.Value.Index] = path;
 
                 // Only texts that were selected at the top level add their path to the new
                 // selection. Texts nested in a selected group are reached through that group.

@@ -765,10 +765,10 @@ public static class SelfTest
         // barevný render před převodem
         var before = WpfInterop.RenderToBitmap(doc);
 
-        var groups = TextOutlines.ConvertNode(tn);
+        var converted = TextOutlines.ConvertNode(tn);
         // The `?.` keeps the failure message readable when the conversion returns null.
-        Check(r, groups is GroupNode, "dvoubarevný text → skupina cest, je " + groups?.GetType().Name);
-        if (groups is GroupNode g)
+        Check(r, converted is GroupNode, "dvoubarevný text → skupina cest, je " + converted?.GetType().Name);
+        if (converted is GroupNode g)
         {
             Check(r, g.Children.Count == 2, $"očekávám 2 barevné běhy, je {g.Children.Count}");
             var fills = g.Children.OfType<PathNode>().Select(p => p.Style.Fill.Color).ToList();
@@ -776,10 +776,10 @@ public static class SelfTest
             Check(r, fills.Any(c => c.B > 180 && c.R < 60), "chybí modrý běh (B)");
         }
         // nová unikátní Id a render
-        foreach (var n in groups!.SelfAndDescendants()) n.Id = doc.TakeId();
+        foreach (var n in converted!.SelfAndDescendants()) n.Id = doc.TakeId();
         // Index 0 is the text node added above, so the converted group takes its place in the same
         // layer.
-        doc.Layers[0].Nodes[0] = groups;
+        doc.Layers[0].Nodes[0] = converted;
         var after = WpfInterop.RenderToBitmap(doc);
 
         // po převodu musí být vidět i červená A i modrá B …
@@ -842,7 +842,7 @@ public static class SelfTest
 
         // pixely: v okolí originálního textu musí být tmavé i po převodu a
         // každý tmavý pixel textu musí pokrýt i křivka (a naopak – ≥95 %)
-        int matches = 0, total = 0, darkPark = 0;
+        int matches = 0, total = 0, dark = 0;
         for (int y = 15; y < 110; y += 3)
             for (int x = 25; x < 280; x += 3)
             {
@@ -851,11 +851,11 @@ public static class SelfTest
                 // A sample counts as ink when its red channel is below 128, and the two renders
                 // are compared at the same point. Matching background also counts as a match.
                 bool inkA = a.R < 128, inkB = b.R < 128;
-                if (inkA) darkPark++;
+                if (inkA) dark++;
                 if (inkA == inkB) matches++;
                 total++;
             }
-        Check(r, darkPark > 50, $"text má mít tmavé pixely ({darkPark})");
+        Check(r, dark > 50, $"text má mít tmavé pixely ({dark})");
         // Integer arithmetic rounds the threshold down: with 2,000 samples it needs at least 1,900
         // matches.
         Check(r, matches >= total * 95 / 100, $"křivky se mají shodovat s textem ≥95 % ({matches}/{total})");
@@ -883,9 +883,8 @@ public static class SelfTest
         Check(r, fit.Anchors.Count >= 2 && fit.Anchors.Count <= 10, $"fit má dát málo kotev ({fit.Anchors.Count})");
         // každý vstupní bod musí ležet u výsledné křivky
         var path = new VectorPath(fit);
-        // `Item5` of the closest-point result is used as the distance from a sample to the curve.
-        // The worst sample decides the check.
-        double worst = pts.Max(p => path.ClosestPoint(p)!.Value.Item5);
+        // The worst distance from a sample to the curve decides the check.
+        double worst = pts.Max(p => path.ClosestPoint(p)!.Value.Distance);
         Check(r, worst < 3.0, $"křivka věrná bodům (odchylka {worst:0.##})");
         Finish(r);
     }

@@ -51,7 +51,7 @@ public sealed class UpdateService
         string downloadDir = Path.Combine(Path.GetTempPath(), "VectorEdit-update");
         Directory.CreateDirectory(downloadDir);
         string ext = url.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? "exe" : "zip";
-        string zipPath = Path.Combine(downloadDir, $"VectorEdit-{info.Version}.{ext}");
+        string filePath = Path.Combine(downloadDir, $"VectorEdit-{info.Version}.{ext}");
 
         using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
@@ -60,7 +60,7 @@ public sealed class UpdateService
         long bytesRead = 0;
 
         await using var stream = await response.Content.ReadAsStreamAsync();
-        await using var fileStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
+        await using var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
 
         var buffer = new byte[8192];
         int read;
@@ -72,7 +72,7 @@ public sealed class UpdateService
                 progressCallback?.Invoke((int)(bytesRead * 100 / totalBytes));
         }
 
-        return zipPath;
+        return filePath;
     }
 
     /// <summary>
