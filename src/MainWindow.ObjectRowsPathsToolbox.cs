@@ -295,12 +295,9 @@ public partial class MainWindow
                 Margin = new Thickness(0, 1, 0, 1)
             };
             AutomationProperties.SetName(tb, key.Length > 0 ? $"{display} ({key})" : display);
-            // Copies the loop variable into a local that each button's handler captures, so every
-            // button stores its own tool.
-            Tool t = tool;
             // Checking a button sets the shared active tool, and then the sync unchecks the other
             // buttons so that only one stays checked.
-            tb.Checked += (_, _) => { ToolState.Shared.ActiveTool = t; SyncToolboxChecks(); };
+            tb.Checked += (_, _) => { ToolState.Shared.ActiveTool = tool; SyncToolboxChecks(); };
             // Unchecking re-runs the sync, which checks the active tool's button again, so
             // clicking the current tool cannot leave every button unchecked.
             tb.Unchecked += (_, _) => SyncToolboxChecks();

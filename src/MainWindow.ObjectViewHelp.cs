@@ -13,8 +13,7 @@ public partial class MainWindow
 
     private VectorEdit.Core.GroupNode? SelectedSymbolGroup()
     {
-        var editor = CurrentEditor;
-        return editor?.SelectedNodes().OfType<VectorEdit.Core.GroupNode>().FirstOrDefault(g => g.SymbolId != 0);
+        return CurrentEditor?.SelectedNodes().OfType<VectorEdit.Core.GroupNode>().FirstOrDefault(g => g.SymbolId != 0);
     }
 
     private void SymbolCreate_Click(object sender, RoutedEventArgs e)

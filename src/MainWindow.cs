@@ -286,7 +286,7 @@ public partial class MainWindow
                         ed.Commit("Přejmenovat plátno", () => ed.Doc.ActiveBoard.Name = nameBox.Text);
                 };
                 // Clearing focus on Enter fires LostFocus, which is what commits the new name.
-                nameBox.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) { nameBox.GetBindingExpression(TextBox.TextProperty); System.Windows.Input.FocusManager.SetFocusedElement(this, null); } };
+                nameBox.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) { System.Windows.Input.FocusManager.SetFocusedElement(this, null); } };
                 OptionsBar.Children.Add(nameBox);
                 // Both sizes are limited to 8–20000 here, and ResizeArtboardTo enforces the
                 // minimum of 8 again.
@@ -388,8 +388,6 @@ public partial class MainWindow
             Text = value.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture),
             Margin = new Thickness(0, 0, 14, 0)
         };
-        // This captured value is never read or updated.
-        double current = value;
         box.KeyDown += (_, e) =>
         {
             if (e.Key == System.Windows.Input.Key.Return)
@@ -399,7 +397,6 @@ public partial class MainWindow
                 if (double.TryParse(box.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out var v))
                     apply(System.Math.Clamp(v, min, max));
-                box.GetBindingExpression(TextBox.TextProperty);
                 // Enter applies the value, and moving focus away runs LostFocus, so apply runs
                 // twice with the same value.
                 System.Windows.Input.FocusManager.SetFocusedElement(this, null);

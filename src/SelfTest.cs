@@ -120,7 +120,7 @@ public static class SelfTest
         Rgba fill, Rgba? stroke = null, double strokeW = 0)
     {
         // The rectangle keeps its box in `Shape` as well as its path. The corner radius is 0.
-        var n = new PathNode
+        return new PathNode
         {
             Id = doc.TakeId(), Name = "Obdélník",
             Path = Shapes.Rectangle(new RectD(x, y, w, h), 0),
@@ -132,7 +132,6 @@ public static class SelfTest
                 StrokeStyle = new StrokeStyle { Width = strokeW },
             },
         };
-        return n;
     }
 
     private static void Check(Result r, bool cond, string what)

@@ -199,8 +199,7 @@ public static class TextOutlines
     {
         if (string.IsNullOrWhiteSpace(t.Text)) return null;
         var ft = WpfInterop.MakeFormattedText(t, 1.0);
-        var geom = ft.BuildGeometry(WpfInterop.ToPoint(t.Pos));
-        var outline = PathGeometry.CreateFromGeometry(geom);
+        var outline = PathGeometry.CreateFromGeometry(ft.BuildGeometry(WpfInterop.ToPoint(t.Pos)));
         var vp = GeometryToVectorPath(outline);
         if (vp.IsEmpty) return null;
 
