@@ -52,7 +52,7 @@ public partial class App : System.Windows.Application
                 string shotOut = i + 1 < e.Args.Length ? e.Args[i + 1] : Path.Combine(Path.GetTempPath(), "vectoredit_shot.png");
                 // Unlike the output path, "--demo" is found anywhere in the arguments, not only
                 // right after "--shot".
-                bool demo = System.Linq.Enumerable.Contains(e.Args, "--demo");
+                bool demo = e.Args.Contains("--demo");
                 UiShot.Run(shotOut, demo);
                 return;
             }

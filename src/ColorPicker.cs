@@ -143,7 +143,7 @@ public sealed class ColorPicker : Grid
 
     // ---------------------------------------------------------------- rendering helpers
 
-    internal static void DrawChecker(DrawingContext dc, System.Windows.Rect rect, double cell = 5)
+    internal static void DrawChecker(DrawingContext dc, Rect rect, double cell = 5)
     {
         // The clip uses the same 3 px corner radius as the bars, so checker cells stay inside the
         // rounded outline.
@@ -157,13 +157,13 @@ public sealed class ColorPicker : Grid
         for (double y = rect.Top; y < rect.Bottom; y += cell, row++)
             for (double x = rect.Left + (row % 2 == 0 ? 0 : cell);
                  x < rect.Right; x += cell * 2)
-                dc.DrawRectangle(dark, null, new System.Windows.Rect(x, y, Math.Min(cell, rect.Right - x), Math.Min(cell, rect.Bottom - y)));
+                dc.DrawRectangle(dark, null, new Rect(x, y, Math.Min(cell, rect.Right - x), Math.Min(cell, rect.Bottom - y)));
         dc.Pop();
     }
 
     // ---------------------------------------------------------------- SV square (saturation × value)
 
-    private sealed class SvSquare : System.Windows.FrameworkElement
+    private sealed class SvSquare : FrameworkElement
     {
         private readonly ColorPicker _owner;
         private bool _dragging;
@@ -171,7 +171,7 @@ public sealed class ColorPicker : Grid
 
         protected override void OnRender(DrawingContext dc)
         {
-            var r = new System.Windows.Rect(0, 0, ActualWidth, ActualHeight);
+            var r = new Rect(0, 0, ActualWidth, ActualHeight);
             // white→pure (horizontal), transparent→black (vertical)
             var hueCol = Rgba.FromHsv(_owner._h, 1, 1, 255).ToWpf();
             // Angle 0 runs left to right: white on the left, full hue on the right. This gives
@@ -184,8 +184,8 @@ public sealed class ColorPicker : Grid
             dc.DrawRoundedRectangle(blk, null, r, 3, 3);
             // Inverse of Update: s = 1, v = 1 puts the marker at the top-right corner.
             double x = _owner._s * ActualWidth, y = (1 - _owner._v) * ActualHeight;
-            dc.DrawEllipse(null, new Pen(Brushes.White, 1.6), new System.Windows.Point(x, y), 5, 5);
-            dc.DrawEllipse(null, new Pen(Brushes.Black, 1), new System.Windows.Point(x, y), 6.2, 6.2);
+            dc.DrawEllipse(null, new Pen(Brushes.White, 1.6), new Point(x, y), 5, 5);
+            dc.DrawEllipse(null, new Pen(Brushes.Black, 1), new Point(x, y), 6.2, 6.2);
         }
 
         /// <summary>
@@ -202,12 +202,12 @@ public sealed class ColorPicker : Grid
         /// Math.Max(1, …) avoids dividing by zero before layout. Y is inverted so that the top edge
         /// is v = 1.
         /// </summary>
-        private void Update(System.Windows.Point p) => _owner.SetSv(p.X / Math.Max(1, ActualWidth), 1 - p.Y / Math.Max(1, ActualHeight));
+        private void Update(Point p) => _owner.SetSv(p.X / Math.Max(1, ActualWidth), 1 - p.Y / Math.Max(1, ActualHeight));
     }
 
     // ---------------------------------------------------------------- vertical hue bar
 
-    private sealed class HueBar : System.Windows.FrameworkElement
+    private sealed class HueBar : FrameworkElement
     {
         private readonly ColorPicker _owner;
         private bool _dragging;
@@ -220,10 +220,10 @@ public sealed class ColorPicker : Grid
             for (int i = 0; i <= 6; i++)
                 stops.Add(new System.Windows.Media.GradientStop(Rgba.FromHsv(i * 60, 1, 1, 255).ToWpf(), i / 6.0));
             var grad = new LinearGradientBrush(stops, 90);
-            dc.DrawRoundedRectangle(grad, null, new System.Windows.Rect(0, 0, ActualWidth, ActualHeight), 3, 3);
+            dc.DrawRoundedRectangle(grad, null, new Rect(0, 0, ActualWidth, ActualHeight), 3, 3);
             // Marker position is h/360 of the height. For example, h = 180 lands at mid-height.
             double y = _owner._h / 360.0 * ActualHeight;
-            dc.DrawRectangle(null, new Pen(Brushes.White, 2), new System.Windows.Rect(0.5, y - 2, ActualWidth - 1, 4));
+            dc.DrawRectangle(null, new Pen(Brushes.White, 2), new Rect(0.5, y - 2, ActualWidth - 1, 4));
         }
 
         protected override void OnMouseDown(MouseButtonEventArgs e)
@@ -232,12 +232,12 @@ public sealed class ColorPicker : Grid
         protected override void OnMouseUp(MouseButtonEventArgs e)
         { if (_dragging) { _dragging = false; ReleaseMouseCapture(); _owner.EndDrag(); } }
         protected override void OnLostMouseCapture(MouseEventArgs e) { if (_dragging) { _dragging = false; _owner.EndDrag(); } }
-        private void Update(System.Windows.Point p) => _owner.SetHue(Math.Clamp(p.Y / Math.Max(1, ActualHeight), 0, 1) * 360);
+        private void Update(Point p) => _owner.SetHue(Math.Clamp(p.Y / Math.Max(1, ActualHeight), 0, 1) * 360);
     }
 
     // ---------------------------------------------------------------- horizontal alpha bar
 
-    private sealed class AlphaBar : System.Windows.FrameworkElement
+    private sealed class AlphaBar : FrameworkElement
     {
         private readonly ColorPicker _owner;
         private bool _dragging;
@@ -245,7 +245,7 @@ public sealed class ColorPicker : Grid
 
         protected override void OnRender(DrawingContext dc)
         {
-            var r = new System.Windows.Rect(0, 0, ActualWidth, ActualHeight);
+            var r = new Rect(0, 0, ActualWidth, ActualHeight);
             DrawChecker(dc, r, 5);
             // Drawn at full alpha so the bar shows the whole opacity range whatever the current
             // alpha is.
@@ -256,7 +256,7 @@ public sealed class ColorPicker : Grid
             dc.DrawRoundedRectangle(grad, null, r, 3, 3);
             // For example, _a = 128 puts the marker at about 50 % of the width.
             double x = _owner._a / 255.0 * ActualWidth;
-            dc.DrawRectangle(null, new Pen(Brushes.White, 2), new System.Windows.Rect(x - 2, 0.5, 4, ActualHeight - 1));
+            dc.DrawRectangle(null, new Pen(Brushes.White, 2), new Rect(x - 2, 0.5, 4, ActualHeight - 1));
         }
 
         protected override void OnMouseDown(MouseButtonEventArgs e)
@@ -265,6 +265,6 @@ public sealed class ColorPicker : Grid
         protected override void OnMouseUp(MouseButtonEventArgs e)
         { if (_dragging) { _dragging = false; ReleaseMouseCapture(); _owner.EndDrag(); } }
         protected override void OnLostMouseCapture(MouseEventArgs e) { if (_dragging) { _dragging = false; _owner.EndDrag(); } }
-        private void Update(System.Windows.Point p) => _owner.SetAlpha(Math.Clamp(p.X / Math.Max(1, ActualWidth), 0, 1));
+        private void Update(Point p) => _owner.SetAlpha(Math.Clamp(p.X / Math.Max(1, ActualWidth), 0, 1));
     }
 }

@@ -11,9 +11,9 @@ public partial class MainWindow
 {
     // ---------------------------------------------------------------- Objekt ---
 
-    private VectorEdit.Core.GroupNode? SelectedSymbolGroup()
+    private GroupNode? SelectedSymbolGroup()
     {
-        return CurrentEditor?.SelectedNodes().OfType<VectorEdit.Core.GroupNode>().FirstOrDefault(g => g.SymbolId != 0);
+        return CurrentEditor?.SelectedNodes().OfType<GroupNode>().FirstOrDefault(g => g.SymbolId != 0);
     }
 
     private void SymbolCreate_Click(object sender, RoutedEventArgs e)
@@ -93,7 +93,7 @@ public partial class MainWindow
         {
             editor.ApplyStyle("Plná barva", p => p.Style.Fill = Paint.Solid(color));
         }
-        else if (Enum.TryParse<VectorEdit.Core.PatternKind>(tag, out var kind))
+        else if (Enum.TryParse<PatternKind>(tag, out var kind))
         {
             editor.ApplyStyle("Výplň vzorkem", p =>
                 p.Style.Fill = Paint.PatternOf(kind, color, null, 8, 0));
@@ -295,13 +295,13 @@ public partial class MainWindow
     private void TextSmaller_Click(object sender, RoutedEventArgs e) =>
         ApplyToSelectedText("Velikost písma", t => t.FontSize = Math.Max(4, t.FontSize - 2));
 
-    private void ApplyToSelectedText(string label, Action<VectorEdit.Core.TextNode> action, bool quiet = false)
+    private void ApplyToSelectedText(string label, Action<TextNode> action, bool quiet = false)
     {
         var editor = CurrentEditor;
         if (editor == null) return;
         // Text nodes nested inside selected groups are included too.
         var texts = editor.SelectedNodes().SelectMany(n => n.SelfAndDescendants())
-                          .OfType<VectorEdit.Core.TextNode>().ToList();
+                          .OfType<TextNode>().ToList();
         if (texts.Count == 0)
         {
             if (!quiet) StatusHint.Text = "Vyberte textový objekt.";

@@ -100,8 +100,8 @@ public partial class MainWindow
         bool? ok = dlg.ShowDialog();
         // Cancelling the dialog yields an empty set, so every orphan is skipped for loading but
         // still deleted below.
-        var chosen = ok == true ? new System.Collections.Generic.HashSet<int>(dlg.SelectedIndices)
-                                : new System.Collections.Generic.HashSet<int>();
+        var chosen = ok == true ? new HashSet<int>(dlg.SelectedIndices)
+                                : new HashSet<int>();
         int recovered = 0;
         for (int i = 0; i < orphans.Count; i++)
         {
@@ -164,7 +164,7 @@ public partial class MainWindow
         // Klávesové zkratky nástrojů pracují na plátně, ne v panelu Vlastnosti —
         // dokud uživatel neklikne do zvolené spinboxu, musí kláves jít do plátna.
         Dispatcher.BeginInvoke(new Action(() => view.Canvas.Focus()),
-            System.Windows.Threading.DispatcherPriority.Loaded);
+            DispatcherPriority.Loaded);
     }
 
     // --- Options bar -------------------------------------------------------
@@ -191,10 +191,10 @@ public partial class MainWindow
             case Tool.DirectSelect:
                 OptionsBar.Children.Add(MakePanelIconButton(
                     "M3 11.3 H21 V12.7 H3 Z M4.5 9.8 A2.2 2.2 0 1 0 4.5 14.2 A2.2 2.2 0 1 0 4.5 9.8 Z M19.5 9.8 A2.2 2.2 0 1 0 19.5 14.2 A2.2 2.2 0 1 0 19.5 9.8 Z M9.7 9.7 H14.3 V14.3 H9.7 Z",
-                    "Vybrané kotvy na hladké — vytáhne táhla pro ohýbání", () => SetSelectedAnchorsKind(VectorEdit.Core.AnchorType.Smooth)));
+                    "Vybrané kotvy na hladké — vytáhne táhla pro ohýbání", () => SetSelectedAnchorsKind(AnchorType.Smooth)));
                 OptionsBar.Children.Add(MakePanelIconButton(
                     "M6 18.5 V7.5 H19 V10 H8.5 V18.5 Z M3.8 3.8 H9.2 V9.2 H3.8 Z",
-                    "Vybrané kotvy na rohové — odebere táhla", () => SetSelectedAnchorsKind(VectorEdit.Core.AnchorType.Corner)));
+                    "Vybrané kotvy na rohové — odebere táhla", () => SetSelectedAnchorsKind(AnchorType.Corner)));
                 OptionsBar.Children.Add(MakePanelIconButton(
                     "M3 3 H8 V8 H3 Z M16 3 H21 V8 H16 Z M3 16 H8 V21 H3 Z M16 16 H21 V21 H16 Z M8 4.9 H16 V6.1 H8 Z M8 17.9 H16 V19.1 H8 Z M4.9 8 H6.1 V16 H4.9 Z M17.9 8 H19.1 V16 H17.9 Z",
                     "Vybrat všechny kotvy objektu", SelectAllAnchorsOfSelection));
@@ -286,7 +286,7 @@ public partial class MainWindow
                         ed.Commit("Přejmenovat plátno", () => ed.Doc.ActiveBoard.Name = nameBox.Text);
                 };
                 // Clearing focus on Enter fires LostFocus, which is what commits the new name.
-                nameBox.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) { System.Windows.Input.FocusManager.SetFocusedElement(this, null); } };
+                nameBox.KeyDown += (_, e) => { if (e.Key == Key.Return) { FocusManager.SetFocusedElement(this, null); } };
                 OptionsBar.Children.Add(nameBox);
                 // Both sizes are limited to 8–20000 here, and ResizeArtboardTo enforces the
                 // minimum of 8 again.
@@ -390,23 +390,23 @@ public partial class MainWindow
         };
         box.KeyDown += (_, e) =>
         {
-            if (e.Key == System.Windows.Input.Key.Return)
+            if (e.Key == Key.Return)
             {
                 // A comma becomes a decimal point and parsing uses the invariant culture, so "2,5"
                 // and "2.5" both give 2.5; thousands separators are not supported.
                 if (double.TryParse(box.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out var v))
-                    apply(System.Math.Clamp(v, min, max));
+                    apply(Math.Clamp(v, min, max));
                 // Enter applies the value, and moving focus away runs LostFocus, so apply runs
                 // twice with the same value.
-                System.Windows.Input.FocusManager.SetFocusedElement(this, null);
+                FocusManager.SetFocusedElement(this, null);
             }
         };
         box.LostFocus += (_, _) =>
         {
             if (double.TryParse(box.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var v))
-                apply(System.Math.Clamp(v, min, max));
+                apply(Math.Clamp(v, min, max));
         };
         OptionsBar.Children.Add(lb);
         OptionsBar.Children.Add(box);

@@ -1,6 +1,5 @@
+using System.Windows;
 using System.Windows.Controls;
-using SWC = System.Windows.Controls;
-using SW = System.Windows;
 
 namespace VectorEdit.App;
 
@@ -17,12 +16,12 @@ public sealed class PreferencesDialog : ThemedDialog
     public PreferencesDialog() : base("Předvolby", 420)
     {
         AppSettings s = AppSettings.Current;
-        DockPanel row0 = new() { Margin = new SW.Thickness(0, 0, 0, 10) };
-        TextBlock lbl0 = new() { Text = "Motiv:", Width = 130, VerticalAlignment = SW.VerticalAlignment.Center };
-        DockPanel.SetDock(lbl0, SW.Controls.Dock.Left);
-        _theme = new ComboBox { Width = 140, Height = 26, HorizontalAlignment = SW.HorizontalAlignment.Left };
-        _theme.Items.Add(new SWC.ComboBoxItem { Content = "Tmavý" });
-        _theme.Items.Add(new SWC.ComboBoxItem { Content = "Světlý" });
+        DockPanel row0 = new() { Margin = new Thickness(0, 0, 0, 10) };
+        TextBlock lbl0 = new() { Text = "Motiv:", Width = 130, VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(lbl0, Dock.Left);
+        _theme = new ComboBox { Width = 140, Height = 26, HorizontalAlignment = HorizontalAlignment.Left };
+        _theme.Items.Add(new ComboBoxItem { Content = "Tmavý" });
+        _theme.Items.Add(new ComboBoxItem { Content = "Světlý" });
         // Item order matters: index 0 is Dark and every other index means Light, matching the
         // mapping back in Validate.
         _theme.SelectedIndex = s.Theme == AppTheme.Dark ? 0 : 1;

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using Math = System.Math;
 
 namespace VectorEdit.App;
 

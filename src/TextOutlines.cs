@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using VectorEdit.Core;
-using Math = System.Math;
 using Style = VectorEdit.Core.Style;
 
 namespace VectorEdit.App;

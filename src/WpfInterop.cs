@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using VectorEdit.Core;
-using WP = System.Windows.Point;
 
 namespace VectorEdit.App;
 
@@ -13,8 +12,8 @@ namespace VectorEdit.App;
 /// scene → WPF <see cref="Drawing"/>/<see cref="Geometry"/> rendering.</summary>
 public static class WpfInterop
 {
-    public static WP ToPoint(this Vec2 v) => new(v.X, v.Y);
-    public static Vec2 ToVec2(this WP p) => new(p.X, p.Y);
+    public static Point ToPoint(this Vec2 v) => new(v.X, v.Y);
+    public static Vec2 ToVec2(this Point p) => new(p.X, p.Y);
     public static Color ToWpf(this Rgba c) => Color.FromArgb(c.A, c.R, c.G, c.B);
     public static Rgba ToRgba(this Color c) => new(c.R, c.G, c.B, c.A);
     /// <summary>
@@ -99,7 +98,7 @@ public static class WpfInterop
                     dc.DrawRectangle(fore, null, new Rect(0, 0, s, s * 0.22));
                     dc.DrawRectangle(fore, null, new Rect(0, 0, s * 0.22, s)); break;
                 case PatternKind.Dots:
-                    dc.DrawEllipse(fore, null, new WP(s / 2, s / 2), s * 0.24, s * 0.24); break;
+                    dc.DrawEllipse(fore, null, new Point(s / 2, s / 2), s * 0.24, s * 0.24); break;
                 case PatternKind.Checkers:
                     dc.DrawRectangle(fore, null, new Rect(0, 0, s / 2, s / 2));
                     dc.DrawRectangle(fore, null, new Rect(s / 2, s / 2, s / 2, s / 2)); break;
@@ -168,9 +167,9 @@ public static class WpfInterop
         {
             TextAlignment = t.Align switch
             {
-                VectorEdit.Core.TextAlign.Center => System.Windows.TextAlignment.Center,
-                VectorEdit.Core.TextAlign.Right => System.Windows.TextAlignment.Right,
-                _ => System.Windows.TextAlignment.Left
+                TextAlign.Center => TextAlignment.Center,
+                TextAlign.Right => TextAlignment.Right,
+                _ => TextAlignment.Left
             }
         };
         if (t.BoxWidth > 0)
@@ -264,14 +263,14 @@ public static class WpfInterop
                         // Arrowheads and dots take the stroke paint and are added after the path
                         // stroke, on top of it.
                         if (p.Style.Stroke.IsVisible &&
-                            (p.Style.StrokeStyle.ArrowStart != VectorEdit.Core.LineEnding.None ||
-                             p.Style.StrokeStyle.ArrowEnd != VectorEdit.Core.LineEnding.None))
+                            (p.Style.StrokeStyle.ArrowStart != LineEnding.None ||
+                             p.Style.StrokeStyle.ArrowEnd != LineEnding.None))
                         {
                             var ab = ToBrush(p.Style.Stroke, op);
                             if (ab != null)
                                 foreach (var marker in LineEndingGeometry.Compute(p.Path, p.Style.StrokeStyle))
                                 {
-                                    if (marker.Kind == VectorEdit.Core.LineEnding.Dot)
+                                    if (marker.Kind == LineEnding.Dot)
                                     {
                                         dc.DrawEllipse(ab, null, marker.Center.ToPoint(), marker.Radius, marker.Radius);
                                         continue;
@@ -402,8 +401,8 @@ public static class WpfInterop
         // beginning instead of before it.
         double offset = t.Align switch
         {
-            VectorEdit.Core.TextAlign.Center => Math.Max(0, (total - run) / 2),
-            VectorEdit.Core.TextAlign.Right => Math.Max(0, total - run),
+            TextAlign.Center => Math.Max(0, (total - run) / 2),
+            TextAlign.Right => Math.Max(0, total - run),
             _ => 0
         };
 
@@ -423,7 +422,7 @@ public static class WpfInterop
             dc.PushTransform(new RotateTransform(angle));
             // The glyph is shifted back by half its width and by its baseline, so the rotation
             // pivots on the centre of the baseline and the baseline follows the path.
-            dc.DrawText(glyphs[i], new System.Windows.Point(-widths[i] / 2, -glyphs[i].Baseline));
+            dc.DrawText(glyphs[i], new Point(-widths[i] / 2, -glyphs[i].Baseline));
             dc.Pop();
             dc.Pop();
             offset += widths[i];
